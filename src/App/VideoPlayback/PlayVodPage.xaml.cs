@@ -1,0 +1,220 @@
+using CommunityToolkit.Maui.Core;
+using CommunityToolkit.Maui.Core.Primitives;
+using CommunityToolkit.Mvvm.Input;
+using Plugin.Maui.ScreenSecurity;
+using ObroZa.Client.Maui.PageModels;
+
+namespace App.VideoPlayback;
+
+public partial class PlayVodPage : ContentPage
+{
+	/// <summary>
+	/// Counts playing seconds; every 30th tick debits watch time and every 360th tick saves
+	/// analytics details.
+	/// </summary>
+	int screensecurityiterationindex = 0;
+	long originatedwatchtimeinseconds = 0;
+
+	/// <summary>
+	/// Stays unassigned here, since StartTimer assigns the created timer to its parameter, not to
+	/// this field.
+	/// </summary>
+	readonly IDispatcherTimer timer;
+	IScreenSecurity _screenSecurity;
+	
+	public PlayVodPageModel PageModel => (PlayVodPageModel)BindingContext;
+	readonly IRelayCommand playerHandlerCommand;
+	
+	public IRelayCommand ExitCommand => playerHandlerCommand;
+	public PlayVodPage(IScreenSecurity screenSecurity, PlayVodPageModel vm)
+	{
+		InitializeComponent();
+
+		BindingContext = vm;
+
+		_screenSecurity = screenSecurity;
+
+		// The timer starts once, from the constructor, so reopening this page instance does not
+		// restart it.
+		StartTimer(timer);
+	}
+
+	/// <summary>
+	/// Ticks every second on the app dispatcher, but only counts a tick while the player reports
+	/// Playing, so paused or buffering time is never charged.
+	/// </summary>
+	void StartTimer(IDispatcherTimer timer)
+	{
+		timer = Application.Current.Dispatcher.CreateTimer();
+        timer.Interval = TimeSpan.FromMilliseconds(1000);
+
+        timer.Tick += (sender, e) =>
+        {
+            if (Player.CurrentState == MediaElementState.Playing)
+            {
+				//If the CurrentState is Playing, get the time from the player & SAVE it to a variable, so that we 
+				//don't have to get the time Position other 
+				originatedwatchtimeinseconds = (long)(Player.Position.TotalSeconds * 0.001);
+
+				//DEBIT Process Start - BY Tick(every 1000 milliseconds) & Part/Weightage for 30 Seconds
+				screensecurityiterationindex++;
+				
+				// Runs once per 30 counted seconds; the counter never resets, so the 360-second
+				// save below lines up with every twelfth debit.
+				if(screensecurityiterationindex % 30 == 0)
+				{
+					//C-SCREEN-ANALYTICS-LOG() | C-SCREEN-ANALYTICS-DETAILS()
+					if(PageModel.ContentValidationTrackingModel.EWatchTimeType == 1)
+					{
+						//PROCESS START #1 - AnalyticsLog & AnalyticsDetails
+						PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForAnalyticsLog += 30;
+						// The analytics details total keeps growing across appearances; only the
+						// analytics log total is zeroed when the page disappears.
+						PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitFromAnalyticsDetails += 30;
+						PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForProduct += 30;
+						//PROCESS END
+					}					
+					else
+					{
+						// Charges by playback speed and rounds to whole seconds: at speed 1.5 the
+						// debit is 45, at 0.5 it is 15.
+						var weightageTime = Convert.ToInt32(30.0 * Player.Speed);
+
+						//PROCESS START #2 - AnalyticsLog & AnalyticsDetails
+						//DEBIT o AnalyticsLog
+						PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForAnalyticsLog += weightageTime;
+						//DEBIT o AnalyticsDetails
+						PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitFromAnalyticsDetails += weightageTime;
+						//PROCESS END
+
+
+						//Part/Weightage for 30 Seconds & FINAL Debit
+						PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForProduct = PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForProduct + weightageTime;
+					}
+					
+
+					//EXIT Process
+
+					if (PageModel.ContentValidationTrackingModel.WatchTimeInHoursCreditForProduct > 0 && PageModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceForProduct <= 0)
+					{
+						// Pausing first keeps playback from running on while the alert is shown.
+						Player.Pause();
+						Application.Current.MainPage.DisplayAlert(
+							PageModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceForProductMessage,
+							PageModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceForProductTitle,
+							"Ok");
+						
+						// Stopping, clearing the source and removing the page are queued on the
+						// main thread so they run after this tick returns.
+						MainThread.BeginInvokeOnMainThread(() =>
+						{
+							this.Player.Stop();
+							timer.Stop();
+							Player.Source = "";
+							Navigation.RemovePage(this);
+						});
+						// Returning skips the 360-second save on the tick that ends playback.
+						return;
+					}
+					else if (PageModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceTotal <= 0)
+					{
+						Player.Pause();
+						Application.Current.MainPage.DisplayAlert(
+							PageModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceTotalMessage,
+							PageModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceTotalTitle,
+							"Ok");
+						
+						MainThread.BeginInvokeOnMainThread(() =>
+						{
+							this.Player.Stop();
+							timer.Stop();
+							Navigation.RemovePage(this);
+						});
+						return;
+					}
+				}
+				//DEBIT Process End
+
+
+				if(screensecurityiterationindex % 360 == 0)
+				{
+					// Runs the save off the UI thread; the tick does not wait for it to finish.
+					Task.Run(async () =>
+					{
+						// Database target method 
+						await PageModel.SaveAnalyticsDetailsAfter360SecondsInterval(PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitFromAnalyticsDetails);
+					});
+				}
+            }
+        };
+
+		timer.Start();
+	}
+	
+	protected override void OnAppearing()
+	{
+		base.OnAppearing();
+		
+		// How to enable screen capture protection on your .Net MAUI project in 1 minute
+		_screenSecurity.ActivateScreenSecurityProtection();
+	}
+
+	protected override bool OnBackButtonPressed()
+	{
+		Player.Stop();
+		return base.OnBackButtonPressed();
+
+	}
+
+	protected override void OnSizeAllocated(double width, double height)
+	{
+		base.OnSizeAllocated(width, height);
+
+		this.AbortAnimation("VideoPlayer.HeightRequest");
+		Player.ShouldShowPlaybackControls = true;
+	}
+
+	void OnPageUnloaded(object? sender, EventArgs e)
+	{
+		// Disconnecting the handler releases the native player when the page unloads.
+		Player.Handler?.DisconnectHandler();
+	}
+
+	void MediaStateChanged(object? sender, MediaStateChangedEventArgs e)
+	{
+		if(e.PreviousState != e.NewState)
+		{
+			// Skips the update when the state has not changed.
+			PageModel.MediaElementState = e.NewState;
+		}
+	}
+
+	protected override void OnDisappearing()
+	{
+		base.OnDisappearing();
+
+		_screenSecurity.DeactivateScreenSecurityProtection();
+
+		// Saves only when at least one 30-second debit was recorded since the last save, so very
+		// short views write nothing.
+		if (PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForAnalyticsLog >= 30)
+		{
+			#region ANALYTICDETAILS HISTORICAL
+			PageModel.AnalyticsDetails21.OpensDetails = PageModel.AnalyticsDetails21.OpensDetails + 1;
+			PageModel.AnalyticsDetails21.WatchTimeInSecondsDetails = PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitFromAnalyticsDetails;
+			PageModel.AnalyticsDetails21.EndDateTimeDetails = DateTimeOffset.Now;
+			PageModel._localDataService.SaveAnalyticsDetails(PageModel.AnalyticsDetails21);
+			#endregion ANALYTICDETAILS HISTORICAL
+
+			#region ANALYTICLOG HISTORICAL
+			//Save AnalyticsLog Data
+			PageModel.AnalyticsLog21.WatchDurationInSeconds = PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForAnalyticsLog;
+			PageModel.AnalyticsLog21.EndedAt = DateTimeOffset.Now;
+			PageModel._localDataService.SaveAnalyticsLog(PageModel.AnalyticsLog21);
+			// Zeroing the log total makes the next appearance start a new log period.
+			PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForAnalyticsLog = 0;
+			#endregion ANALYTICLOG HISTORICAL
+		}
+	}
+
+}

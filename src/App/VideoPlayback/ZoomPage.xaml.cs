@@ -1,0 +1,35 @@
+using Microsoft.AspNetCore.Components.WebView;
+using ObroZa.Client.Maui.PageModels;
+
+
+namespace App.VideoPlayback;
+
+public partial class ZoomPage : ContentPage
+{
+    public ZoomPageModel PageModel => (ZoomPageModel)BindingContext;
+
+    public ZoomPage(ZoomPageModel zoomPageModel)
+    {
+        BindingContext = zoomPageModel;
+        InitializeComponent();
+
+        blazorWebView.BlazorWebViewInitialized += OnInitializedEventArgs;
+        blazorWebView.BlazorWebViewInitializing += OnInitializingEventArgs;
+    }
+
+    void OnInitializedEventArgs(object? sender, BlazorWebViewInitializedEventArgs e)
+    {
+        zoomMeetingView.Parameters = new Dictionary<string, object?>
+        {
+            ["Request"] = PageModel.MeetingRequest,
+        };
+    }
+
+    void OnInitializingEventArgs(object? sender, BlazorWebViewInitializingEventArgs e)
+    {
+# if MACCATALYST
+        e.Configuration.AllowsInlineMediaPlayback = true;
+        e.Configuration.MediaTypesRequiringUserActionForPlayback = WebKit.WKAudiovisualMediaTypes.None;
+#endif
+    }
+}

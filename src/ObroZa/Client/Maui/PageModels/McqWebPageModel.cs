@@ -1,0 +1,119 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.DependencyInjection;
+using ObroZa.Client.Maui.Services;
+using ObroZa.Client.Maui.Utils;
+using ObroZa.Shared.Dtos.RioExam;
+using ObroZa.Shared.Services.Contracts;
+using System.Text.Json;
+
+namespace ObroZa.Client.Maui.PageModels
+{
+    public partial class McqWebPageModel : ObservableObject
+    {
+        public int examattemptId { get; set; }
+        private readonly BCCrypt _objenc = new BCCrypt();
+        [AutoInject] private readonly IAuthTokenProvider _authTokenProvider;
+        [AutoInject] public readonly IStorageService _settingsService;
+
+        [ObservableProperty]
+        private string reportText;
+        [ObservableProperty]
+        private ActiveExamDetailsDto examDetails;
+
+        /// <summary>
+        /// Any exception is swallowed here, because an async void handler would otherwise end the
+        /// app.
+        /// </summary>
+        async partial void OnExamDetailsChanged(ActiveExamDetailsDto value)
+        {
+            try
+            {
+                // This tests the field before the change is applied, so the first assignment from
+                // null does not load an attempt.
+                if (examDetails != null)
+                {
+                    ExamDetails = value;
+                    await LoadAttempt();
+                }
+            }
+            catch { }
+        }
+
+        [RelayCommand]
+        public async Task ClosePage()
+        {
+            await Application.Current.MainPage.Navigation.PopAsync();
+        }
+        public static string Confkey()
+        {
+             return "REPLACE_WITH_AES_KEY";
+        }
+
+
+        private string encryptWithAes(string text)
+        {
+            var encryptedData = _objenc.AESEncryption(text, Confkey(), false);
+            return encryptedData;
+        }
+
+        private async Task LoadAttempt()
+        {
+            try
+            {
+                // The current attempt is the lowest Id whose EStatus is neither 7 nor 8; with no
+                // such attempt it stays 0, and no address is built.
+                examattemptId = examDetails.examAttemptList.ExamAttempts.Where(x => x.EStatus != 8 && x.EStatus != 7).Any() ? examDetails.examAttemptList.ExamAttempts.Where(x => x.EStatus != 8 && x.EStatus != 7).Min(x => x.Id) : 0;
+
+                if (examattemptId != 0)
+                {
+                    var abArr = await _authTokenProvider.GetAccessTokenAsync();
+
+                    var semail = abArr;
+                    var prodId = await _settingsService.GetItem("productId");
+                    // Convert.ToInt32 throws on a non-numeric stored product id, and the alert
+                    // below shows that message.
+                    string objEncrStr = System.Convert.ToInt32(prodId).ToString();
+
+                    var row = System.Convert.ToInt32(examDetails.ActiveContent.Id);
+                    var tbl = examDetails.ActiveProduct.Id;
+
+                    // The product id fills the Row slot, and the token fills both sname and email.
+                    // Row and tbl take the content id and the product id in that order, so each
+                    // value lands one name off from what it is called.
+                    var qString = string.Format(
+                        "{0}Row={1}&sname={2}&email={3}&tbl={4}&attemptId={5}",
+                        "Testimonial/TestBPAttempt.aspx?test=",
+                        objEncrStr, semail, row, tbl, examattemptId);
+                    ReportText = qString;
+                }
+            }
+            catch (Exception e)
+            {
+                await Application.Current.MainPage.DisplayAlert("Example Learning Center", e.Message, "Ok");
+
+                return;
+            }
+            return;
+        }
+
+        public async Task<string> ShowReport()
+        {
+            // The report uses the highest Id with EStatus 1 or 8, else 0. It sends no Row, email
+            // or tbl values of its own, and errors reach the caller.
+            var reportAttemptId = examDetails.examAttemptList.ExamAttempts.Where(x => x.EStatus == 1 || x.EStatus == 8).Any() ? examDetails.examAttemptList.ExamAttempts.Where(x => x.EStatus == 1 || x.EStatus == 8).Max(x => x.Id) : 0;
+
+            var abArr = await _authTokenProvider.GetAccessTokenAsync();
+
+            var semail = abArr.ToString();
+            var prodId = await _settingsService.GetItem("productId");
+            string objEncrStr = System.Convert.ToInt32(prodId).ToString();
+
+            var qString = string.Format(
+                "{0}sname={1}&email={2}&attemptId={3}",
+                "Testimonial/TestBPAttempt.aspx?test=",
+                objEncrStr, semail, reportAttemptId);
+            return qString;
+        }
+    }
+}

@@ -1,0 +1,354 @@
+using EmbedIO;
+using System.Net;
+using System.Net.Sockets;
+using CommunityToolkit.Maui.Core.Primitives;
+using CommunityToolkit.Mvvm.Input;
+using ObroZa.Client.Core.Services.Contracts;
+using ObroZa.Client.Maui.CBFS;
+using ObroZa.Client.Maui.LocalWeb;
+using ObroZa.Shared.Dtos;
+using ObroZa.Shared.Dtos.PageDtos;
+using ObroZa.Shared.Services.Contracts;
+
+namespace ObroZa.Client.Maui.PageModels;
+
+public partial class PlayAudioPageModel : ObservableObject
+{
+    [AutoInject] private IExceptionHandler exceptionHandler { get; set; } = default!;
+
+    public RioProductDto? CurrentProduct { get; set; }
+    public RioContentDto? CurrentContent { get; set; }
+
+    #region Content Validation Tracking
+
+    /// <summary>
+    ///     Keep track of content validation properties such as Opens Total Allowed, Consumed Opens,
+    ///     and other properties.
+    /// </summary>
+    public ContentValidationTrackingModel? ContentValidationTrackingModel { get; set; }
+
+    #endregion Content Validation Tracking
+
+    #region Analytics3
+
+    public ObroZa.Shared.Dtos.Analytics21? Analytics21 { get; set; }
+
+    public ObroZa.Shared.Dtos.AnalyticsLog21? AnalyticsLog21 { get; set; }
+
+    public ObroZa.Shared.Dtos.AnalyticsDetails21? AnalyticsDetails21 { get; set; }
+
+    #endregion
+
+    #region Services
+
+    [AutoInject] private IBitDeviceCoordinator bitDeviceCoordinator = default!;
+    [AutoInject] private IStorageService storageService = default!;
+    [AutoInject] private readonly IContainerService containerService = default!;
+    [AutoInject] private IDataService dataService = default!;
+
+    #endregion Services
+
+    private WebServer? embedIoWebServer;
+
+    public ICommand PageDisappearingCommand { get; private set; }
+
+    public PlayAudioPageModel()
+    {
+        PageDisappearingCommand = new Command(OnPageDisappearing);
+        // Secure mode is requested as soon as the page model is created, and again once playback
+        // has been set up.
+        bitDeviceCoordinator.SetSecure("");
+    }
+
+    /// <summary>
+    /// The server exists only if the expiry and opens checks passed. The container is closed before
+    /// the server that reads from it is disposed.
+    /// </summary>
+    public void OnPageDisappearing()
+    {
+        if (embedIoWebServer is not null)
+        {
+            containerService.Close(false);
+            embedIoWebServer.Dispose();
+        }
+    }
+
+    #region 3 OS
+
+    [RelayCommand]
+    public async Task Back()
+    {
+        await Application.Current!.MainPage!.Navigation.PopAsync();
+    }
+
+    /// <summary>
+    /// Binding to port 0 lets the OS pick a free loopback port. The listener is stopped so the web
+    /// server below can bind the same number.
+    /// </summary>
+    private static int GetRandomUnusedPort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>
+    /// async void, so callers cannot await it, and any failure is caught here and never reaches
+    /// them.
+    /// </summary>
+    public async void SaveAnalyticsDetailsAfter360SecondsInterval(long watchTimeInSeconds)
+    {
+        try
+        {
+            #region Save analytics details to the database 
+
+            AnalyticsDetails21!.WatchTimeInSecondsDetails = watchTimeInSeconds;
+
+            // The id returned by the save is put on the same object, so later saves carry it.
+            int analytics1Id = await dataService.SaveAnalyticsDetails(AnalyticsDetails21);
+
+            // Set after the save call, so this end time is not part of the save just made.
+            AnalyticsDetails21.EndDateTimeDetails = DateTime.Now;
+
+            AnalyticsDetails21._Id = analytics1Id;
+
+            #endregion Save analytics details to the database
+        }
+        catch (Exception exception)
+        {
+        }
+    }
+
+    #endregion 3 OS
+
+    #region Navigation
+
+    [ObservableProperty] private ShowPageRequest pageRequest;
+
+    #region Player
+
+    [ObservableProperty] public string source;
+
+    [ObservableProperty] private MediaElementState mediaElementState;
+
+    [ObservableProperty] private double speed;
+
+    #endregion Player
+
+    #region Lifecycle
+
+    partial void OnMediaElementStateChanged(MediaElementState value)
+    {
+        switch (value)
+        {
+            case MediaElementState.None:
+                break;
+            case MediaElementState.Opening:
+                break;
+            case MediaElementState.Buffering:
+                break;
+            case MediaElementState.Playing:
+                break;
+            case MediaElementState.Paused:
+                break;
+            case MediaElementState.Stopped:
+                break;
+            case MediaElementState.Failed:
+                break;
+        }
+    }
+
+    async partial void OnPageRequestChanged(ShowPageRequest? value)
+    {
+        try
+        {
+            if (value is null)
+                return;
+
+            CurrentProduct = value.Product;
+
+            CurrentContent = value.Content;
+
+            // An expired product stops here, before any analytics are loaded or any server starts,
+            // so nothing is played or recorded.
+            if (value.Product.IsExpired)
+            {
+                string message = string.Format("{0} has expired. You need to renew.", value.Product.Name);
+
+                await Application.Current.MainPage
+                    .DisplayAlert("Error", message,
+                        "OK");
+                return;
+            }
+
+            #region Load product and content into asynchronous or synchronous properties
+
+            int contentId;
+
+            int productId;
+
+            contentId = Convert.ToInt32(CurrentContent.Id);
+
+            productId = Convert.ToInt32(CurrentProduct.ProductId);
+
+
+
+            Analytics21 = await dataService.GetAnalytics21ById(contentId, productId,
+                Convert.ToInt32(await storageService.GetItem("UserId")),
+                CurrentProduct.Id);
+
+            // No stored record means every count comes from a fresh object's defaults, so the
+            // balance is computed as if nothing had been consumed.
+            if (Analytics21 is null)
+            {
+                Analytics21 = new Analytics21();
+            }
+
+
+            // Same values as the earlier assignment. The record lookup below uses the same keys as
+            // the Analytics21 lookup.
+            contentId = Convert.ToInt32(CurrentContent.Id);
+
+            productId = Convert.ToInt32(CurrentProduct.ProductId);
+
+
+            AnalyticsDetails21 = await dataService.GetAnalyticsDetailsById(contentId, productId,
+                Convert.ToInt32(await storageService.GetItem("UserId")),
+                CurrentProduct.Id);
+
+            // A new details record starts with zero opens and zero watch time. It is only kept in
+            // memory here and is saved later by SaveAnalyticsDetailsAfter360SecondsInterval.
+            if (AnalyticsDetails21 == null)
+            {
+                #region Save AnalyticsDetails
+
+                var newAnalyticsDetails = new AnalyticsDetails21
+                {
+                    SyncId = Guid.Empty,
+                    ActivationId = CurrentProduct.Id,
+                    ProductId = CurrentContent.ProductId,
+                    ContentId = Convert.ToInt32(CurrentContent.Id),
+                    TenantId = Convert.ToInt32(CurrentProduct.TenantId),
+
+                    UserId = Convert.ToInt32(await storageService.GetItem("UserId")),
+
+                    OpensDetails = 0,
+                    WatchTimeInSecondsDetails = 0,
+                    StartDateTimeDetails = DateTime.Now
+                };
+
+                AnalyticsDetails21 = newAnalyticsDetails;
+
+                #endregion Save AnalyticsDetails
+            }
+
+            #region Analytics Log
+
+            var deviceType = DeviceInfo.DeviceType.ToString();
+
+            var isRunningOnLaptop = await bitDeviceCoordinator.IsRunningOnLaptop();
+
+            // Only two idioms are recorded. Anything that is not a laptop is logged as
+            // "Smartphone".
+            var deviceIdeom = isRunningOnLaptop ? "Laptop" : "Smartphone";
+
+            AnalyticsLog21 = new AnalyticsLog21
+            {
+                SyncId = Guid.Empty,
+                ActivationId = CurrentProduct.Id,
+                ProductId = CurrentContent.ProductId,
+                ContentId = Convert.ToInt32(CurrentContent.Id),
+                ContentKey = CurrentContent.ContentKey,
+                TenantId = Convert.ToInt32(CurrentProduct.TenantId),
+
+                UserId = Convert.ToInt32(await storageService.GetItem("UserId")),
+
+                DeviceName = DeviceInfo.Name,
+                DeviceIdeom = deviceIdeom,
+                DeviceType = deviceType,
+                PublicIpAddress = "0.0.0.0",
+                Sync = false,
+                SyncDate = DateTimeOffset.MinValue,
+                StartedAt = DateTimeOffset.Now
+            };
+
+            #endregion Analytics Log
+
+            // Total watch time already debited across the activation, not only for this content.
+            long totalWatchTimeInSecondsValue = await dataService.WatchTimeInSecondsDebitForProductByActivationId(CurrentProduct.Id);
+
+            ContentValidationTrackingModel = new ContentValidationTrackingModel(
+                Convert.ToInt32(CurrentProduct.SerialKeyOpens),
+                Analytics21.AdditionalOpens,
+                Analytics21.ConsumedOpens,
+                AnalyticsDetails21.OpensDetails,
+
+                (float)Convert.ToInt32(CurrentProduct.SerialKeyWatchTime),
+                Analytics21.AdditionalWatchTime,
+                CurrentContent.DurationInSeconds,
+                Analytics21.ConsumedWatchTime,
+                AnalyticsDetails21.WatchTimeInSecondsDetails,
+
+                CurrentContent.ProductTotalAllowedDuration,
+                0,
+                Convert.ToInt32(CurrentProduct.SerialKeyEWatchTimeType));
+
+            // With no opens left, the page returns before the local server starts. Source stays
+            // unset and nothing plays.
+            if (ContentValidationTrackingModel.OpensBalanceTotal <= 0)
+            {
+                await Application.Current.MainPage!.DisplayAlert(ContentValidationTrackingModel.OpensBalanceTotalTitle,
+                    ContentValidationTrackingModel.OpensBalanceTotalMessage, "OK");
+
+                return;
+            }
+
+            #endregion Load product and content into asynchronous or synchronous properties
+
+            #region Local Web Server
+
+            var pageNumber = GetRandomUnusedPort();
+
+            var localServerIp = $"http://localhost:{pageNumber}";
+
+            // StartNew with an async lambda yields a nested task, so this await finishes once the
+            // lambda reaches its first await, while RunAsync keeps serving in the background. The
+            // using disposes the server only when RunAsync ends.
+            await Task.Factory.StartNew(async () =>
+            {
+                // The field keeps a reference to the server so OnPageDisappearing can dispose it.
+                using var server = embedIoWebServer = new WebServer(HttpListenerMode.EmbedIO, localServerIp);
+
+                embedIoWebServer.WithModule(new LocalVideoVaultModule(containerService,
+                    "VAULT_CHANNEL_KEY_PLACEHOLDER", value.FilePath));
+
+                await embedIoWebServer.RunAsync();
+
+                await Task.Delay(1);
+            });
+
+            Source = $"{localServerIp}/{nameof(LocalVideoVaultModule).Replace("Module", "")}/";
+
+            #endregion Local Web Server
+
+            // Short pause after the server task is started and Source is set, before the screen is
+            // secured.
+            await Task.Delay(100);
+
+            #region Secure Execution Environment
+
+            bitDeviceCoordinator.SetSecure("");
+
+            #endregion Secure Execution Environment
+        }
+        catch (Exception ex)
+        {
+        }
+    }
+
+    #endregion Lifecycle
+
+    #endregion Navigation
+}
