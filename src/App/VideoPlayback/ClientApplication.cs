@@ -42,7 +42,7 @@ public partial class ClientApplication : Application
         {
             using var server = new WebServer(HttpListenerMode.EmbedIO, url);
             server.WithCors("*", "*", "*");
-            server.WithWebApi("*/stream", m => m.WithController(() => new StreamController()));
+            server.WithWebApi("/stream", m => m.WithController(() => new StreamController()));
 
             await server.RunAsync();
         });

@@ -112,6 +112,7 @@ namespace App.VideoPlayback
                 // Passes true only when the system's requested theme is Dark; any other value
                 // applies the light theme.
                 await _deviceCoordinator.ApplyTheme(AppInfo.Current.RequestedTheme == AppTheme.Dark);
+                await SystemAccessVerifierUpdater();
             }
             catch (Exception ex)
             {

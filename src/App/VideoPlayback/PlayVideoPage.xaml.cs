@@ -73,9 +73,9 @@ namespace App.VideoPlayback
                     // leaving the page are never charged.
                     if (counter % 30 == 0)
                     {
-                        // An invalid product is debited a flat 30 seconds whatever the playback
+                        // A Debit1X product is debited a flat 30 seconds whatever the playback
                         // speed.
-                        if (ViewModel.ContentValidationTrackingModel.EWatchTimeType == EWatchTimeType.NotValidProduct)
+                        if (ViewModel.ContentValidationTrackingModel.EWatchTimeType == ObroZa.Shared.Enums.Security.EWatchTimeType.Debit1X)
                         {
                             ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitFromAnalyticsDetails += 30;
                             ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForAnalyticsLog += 30;

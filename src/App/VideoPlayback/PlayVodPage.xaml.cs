@@ -64,7 +64,7 @@ public partial class PlayVodPage : ContentPage
 				if(screensecurityiterationindex % 30 == 0)
 				{
 					//C-SCREEN-ANALYTICS-LOG() | C-SCREEN-ANALYTICS-DETAILS()
-					if(PageModel.ContentValidationTrackingModel.EWatchTimeType == 1)
+					if(PageModel.ContentValidationTrackingModel.EWatchTimeType == ObroZa.Shared.Enums.Security.EWatchTimeType.Debit1X)
 					{
 						//PROCESS START #1 - AnalyticsLog & AnalyticsDetails
 						PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForAnalyticsLog += 30;

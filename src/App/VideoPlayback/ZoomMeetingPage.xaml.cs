@@ -44,8 +44,8 @@ public partial class ZoomMeetingPage : ContentPage
             // The first format slot is filled with the encrypted meeting number.
             myWebView.Source = string.Format(@"{0}/join?prefer=1&un={1}&pwd={2}&email={3}"
                                 , zoomMeetingRequest.MeetingNumber
-                                , zoomMeetingRequest.MeetingPassword
                                 , zoomMeetingRequest.MeetingName
+                                , zoomMeetingRequest.MeetingPassword
                                 , zoomMeetingRequest.MeetingEmail
             );
         }

@@ -2,7 +2,9 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using App.VideoPlayback;
+#if IOS || MACCATALYST
 using Foundation;
+#endif
 using Microsoft.AspNetCore.Components.WebView.Maui;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -17,13 +19,38 @@ using ObroZa.Client.Core;
 using ObroZa.Client.Maui.Services;
 using ObroZa.Shared;
 using ObroZa.Shared.Services;
+using Microsoft.EntityFrameworkCore;
+using ObroZa.Client.Core.Data;
+using ObroZa.Client.Core.Services.Contracts;
+#if IOS || MACCATALYST
 using UIKit;
 using WebKit;
+#endif
 
 namespace ObroZa.Client.Maui;
 
 public static class MauiProgram
 {
+  public static MauiApp CreateMauiApp()
+  {
+    MauiAppBuilder builder = MauiApp.CreateBuilder();
+    builder.UseMauiApp<ClientApplication>();
+    builder.Configuration.AddJsonStream(typeof(MauiProgram).Assembly.GetManifestResourceStream("appsettings.json")!);
+    builder.ConfigureServices();
+#if IOS || MACCATALYST
+    AppendBlazorWebViewMapping();
+#endif
+
+    MauiApp mauiApp = builder.Build();
+    using (ClientAppDbContext dbContext = mauiApp.Services.GetRequiredService<IDbContextFactory<ClientAppDbContext>>().CreateDbContext())
+    {
+      dbContext.Database.EnsureCreated();
+    }
+    Routes.PubSubService = mauiApp.Services.GetRequiredService<IPubSubService>();
+    return mauiApp;
+  }
+
+#if IOS || MACCATALYST
   private static void AppendBlazorWebViewMapping()
   {
     BlazorWebViewHandler.BlazorWebViewMapper.AppendToMapping(StringTable.Lookup(25379), (handler, webView) =>
@@ -46,6 +73,7 @@ public static class MauiProgram
       }
     });
   }
+#endif
 
   public static void ConfigureServices(this MauiAppBuilder builder)
   {
@@ -97,6 +125,7 @@ public static class MauiProgram
     services.AddTransient(sp => sp.GetRequiredService<IOptionsSnapshot<SharedAppSettings>>().Value);
     services.AddTransient(sp => sp.GetRequiredService<IOptionsSnapshot<ClientAppSettings>>().Value);
 
+#if IOS || MACCATALYST
     builder.ConfigureLifecycleEvents(lifecycle =>
     {
       lifecycle.AddiOS(iOS =>
@@ -115,8 +144,10 @@ public static class MauiProgram
         }
       });
     });
+#endif
   }
 
+#if IOS || MACCATALYST
   internal static bool HandleUserActivity(NSUserActivity userActivity)
   {
     if (userActivity != null
@@ -149,4 +180,5 @@ public static class MauiProgram
       }
     }
   }
+#endif
 }

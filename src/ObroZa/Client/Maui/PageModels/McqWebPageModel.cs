@@ -78,13 +78,12 @@ namespace ObroZa.Client.Maui.PageModels
                     var row = System.Convert.ToInt32(examDetails.ActiveContent.Id);
                     var tbl = examDetails.ActiveProduct.Id;
 
-                    // The product id fills the Row slot, and the token fills both sname and email.
-                    // Row and tbl take the content id and the product id in that order, so each
-                    // value lands one name off from what it is called.
+                    // The stored product id is the test, the token goes as both sname and email,
+                    // Row is the content id and tbl the activation.
                     var qString = string.Format(
-                        "{0}Row={1}&sname={2}&email={3}&tbl={4}&attemptId={5}",
+                        "{0}{1}&Row={2}&sname={3}&email={3}&tbl={4}&attemptId={5}",
                         "Testimonial/TestBPAttempt.aspx?test=",
-                        objEncrStr, semail, row, tbl, examattemptId);
+                        objEncrStr, row, semail, tbl, examattemptId);
                     ReportText = qString;
                 }
             }
@@ -110,7 +109,7 @@ namespace ObroZa.Client.Maui.PageModels
             string objEncrStr = System.Convert.ToInt32(prodId).ToString();
 
             var qString = string.Format(
-                "{0}sname={1}&email={2}&attemptId={3}",
+                "{0}{1}&sname={2}&email={2}&attemptId={3}",
                 "Testimonial/TestBPAttempt.aspx?test=",
                 objEncrStr, semail, reportAttemptId);
             return qString;

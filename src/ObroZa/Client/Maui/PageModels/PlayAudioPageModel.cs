@@ -196,7 +196,7 @@ public partial class PlayAudioPageModel : ObservableObject
 
 
             Analytics21 = await dataService.GetAnalytics21ById(contentId, productId,
-                Convert.ToInt32(await storageService.GetItem("UserId")),
+                Convert.ToInt32(await storageService.GetItem(Keys.UserId)),
                 CurrentProduct.Id);
 
             // No stored record means every count comes from a fresh object's defaults, so the
@@ -215,7 +215,7 @@ public partial class PlayAudioPageModel : ObservableObject
 
 
             AnalyticsDetails21 = await dataService.GetAnalyticsDetailsById(contentId, productId,
-                Convert.ToInt32(await storageService.GetItem("UserId")),
+                Convert.ToInt32(await storageService.GetItem(Keys.UserId)),
                 CurrentProduct.Id);
 
             // A new details record starts with zero opens and zero watch time. It is only kept in
@@ -232,7 +232,7 @@ public partial class PlayAudioPageModel : ObservableObject
                     ContentId = Convert.ToInt32(CurrentContent.Id),
                     TenantId = Convert.ToInt32(CurrentProduct.TenantId),
 
-                    UserId = Convert.ToInt32(await storageService.GetItem("UserId")),
+                    UserId = Convert.ToInt32(await storageService.GetItem(Keys.UserId)),
 
                     OpensDetails = 0,
                     WatchTimeInSecondsDetails = 0,
@@ -263,7 +263,7 @@ public partial class PlayAudioPageModel : ObservableObject
                 ContentKey = CurrentContent.ContentKey,
                 TenantId = Convert.ToInt32(CurrentProduct.TenantId),
 
-                UserId = Convert.ToInt32(await storageService.GetItem("UserId")),
+                UserId = Convert.ToInt32(await storageService.GetItem(Keys.UserId)),
 
                 DeviceName = DeviceInfo.Name,
                 DeviceIdeom = deviceIdeom,
@@ -292,7 +292,7 @@ public partial class PlayAudioPageModel : ObservableObject
                 AnalyticsDetails21.WatchTimeInSecondsDetails,
 
                 CurrentContent.ProductTotalAllowedDuration,
-                0,
+                totalWatchTimeInSecondsValue,
                 Convert.ToInt32(CurrentProduct.SerialKeyEWatchTimeType));
 
             // With no opens left, the page returns before the local server starts. Source stays
@@ -322,7 +322,7 @@ public partial class PlayAudioPageModel : ObservableObject
                 using var server = embedIoWebServer = new WebServer(HttpListenerMode.EmbedIO, localServerIp);
 
                 embedIoWebServer.WithModule(new LocalVideoVaultModule(containerService,
-                    "VAULT_CHANNEL_KEY_PLACEHOLDER", value.FilePath));
+                    "/", value.FilePath));
 
                 await embedIoWebServer.RunAsync();
 

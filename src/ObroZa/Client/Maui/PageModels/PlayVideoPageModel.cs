@@ -21,7 +21,7 @@ public partial class PlayVideoPageModel : ObservableObject
 {
     private const string ServerUrlFormat = "http://localhost:{0}/";
     private const string VideoPath = "VIDEO_PATH";
-    private const string UserIdStorageKey = "USER_ID_STORAGE_KEY";
+    private const string UserIdStorageKey = Keys.UserId;
     private const string ProductExpiredTitle = "PRODUCT_EXPIRED_TITLE";
     private const string ProductExpiredMessageFormat = "PRODUCT_EXPIRED_MESSAGE {0}";
     private const string OkButtonText = "OK_BUTTON_TEXT";
@@ -178,9 +178,9 @@ public partial class PlayVideoPageModel : ObservableObject
                 PublicIpAddress = PublicIpAddress
             };
 
-            // The debit runs on every non-expired request, before the opens check, so it also
-            // happens when playback is then refused.
-            await dataService.WatchTimeInSecondsDebitForProductByActivationId(CurrentProduct.Id);
+            // The activation's debited total is read on every non-expired request, before the opens
+            // check, and starts the product debit counter.
+            var watchTimeInSecondsDebitForProduct = await dataService.WatchTimeInSecondsDebitForProductByActivationId(CurrentProduct.Id);
 
             ContentValidationTrackingModel = new ContentValidationTrackingModel(
                 Convert.ToInt32(CurrentProduct.SerialKeyOpens),
@@ -193,7 +193,7 @@ public partial class PlayVideoPageModel : ObservableObject
                 Analytics21.ConsumedWatchTime,
                 AnalyticsDetails21.WatchTimeInSecondsDetails,
                 (long)CurrentContent.ProductTotalAllowedDuration,
-                0,
+                watchTimeInSecondsDebitForProduct,
                 Convert.ToInt32(CurrentProduct.SerialKeyEWatchTimeType));
 
             // A zero or negative opens balance stops here, before any server starts, so
@@ -217,7 +217,7 @@ public partial class PlayVideoPageModel : ObservableObject
                 using (_server = new WebServer(HttpListenerMode.EmbedIO, url))
                 {
                     _server.WithModule(new LocalVideoVaultModule(containerService,
-                        AppConstants.ContentValidationCustomWebPort, value.FilePath));
+                        "/", value.FilePath));
                     await _server.RunAsync();
                     await Task.Delay(1);
                 }

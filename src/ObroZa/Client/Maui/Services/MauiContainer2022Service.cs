@@ -465,7 +465,7 @@ namespace ObroZa.Client.Maui.Services
                     s.Read(bytes, 0, (int)s.Length);
                     var output1 = Encoding.UTF8.GetString(bytes);
                     var bcCrypt = new BCCrypt();
-                    password = bcCrypt.AESDecryption(output1, "1234567890123456", false);
+                    password = bcCrypt.AESDecryption(output1, "1234567890101112", false);
                     s.Close();
                 }
                 if (cbvault.CheckVaultPassword(password))
@@ -552,7 +552,7 @@ namespace ObroZa.Client.Maui.Services
         public RioProductDto GetProduct()
         {
             RioProductDto Output = new RioProductDto();
-            Stream s = OpenFileEx("2410DEKfl0EKMl.json", "ekfkwjcjqi4849kk43k0");
+            Stream s = OpenFileEx("2410DEKfl0EKMl.json", "fkfkkgkfejksafgkKMAADffffkla129mk101kka");
 
             using (s)
             {

@@ -11,8 +11,10 @@ using System.Runtime.InteropServices;
 using ObroZa.Shared.Dtos;
 using static Microsoft.Maui.ApplicationModel.Permissions;
 using Microsoft.Maui.Storage;
+#if IOS || MACCATALYST
 using UIKit;
 using VideoToolbox;
+#endif
 using App.VideoPlayback;
 
 

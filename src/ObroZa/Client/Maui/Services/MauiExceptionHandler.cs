@@ -1,4 +1,3 @@
-using Bit.Butil;
 using Microsoft.Extensions.Localization;
 using ObroZa.Client.Core.Services;
 using ObroZa.Shared.Resources;

@@ -49,10 +49,9 @@ public class MauiFilePickerService : IFilePickerService
             }
 
             var customFileType = new FilePickerFileType(fileTypes);
-            // The title is fixed here, so the title argument never reaches the picker.
             var options = new PickOptions
             {
-                PickerTitle = "Please select a rio file",
+                PickerTitle = title,
                 FileTypes = customFileType,
             };
 
@@ -136,11 +135,10 @@ public class MauiFilePickerService : IFilePickerService
                 // across types.
                 foreach (var extension in allowedExtensions)
                 {
-                    // MaxFiles is never applied, so the result can exceed it.
                     results.AddRange(dirInfo.GetFiles(String.Format("{0}", extension), Searchoption));
                 }
 
-                foreach (var file in results)
+                foreach (var file in results.Take(MaxFiles))
                 {
                     Files.Add(new FileDto { FilePath = file.FullName });
                 }

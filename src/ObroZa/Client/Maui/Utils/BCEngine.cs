@@ -78,7 +78,7 @@ namespace ObroZa.Client.Maui.Utils
       
       try
       {
-        _paddedBufferedBlockCipher = (_padding is null) ? new PaddedBufferedBlockCipher(_blockCipher) : new PaddedBufferedBlockCipher(_blockCipher, _padding);
+        _paddedBufferedBlockCipher = (_padding is null) ? new PaddedBufferedBlockCipher(new Org.BouncyCastle.Crypto.Modes.EcbBlockCipher(_blockCipher)) : new PaddedBufferedBlockCipher(new Org.BouncyCastle.Crypto.Modes.EcbBlockCipher(_blockCipher), _padding);
 
         var cipherParams = new KeyParameter(_encoding.GetBytes(key));
 
