@@ -29,9 +29,16 @@ namespace Bit.SourceGenerators
                 .Where(x => x.Hint != null)
                 .Collect();
 
-            context.RegisterSourceOutput(outputs, (spc, items) =>
+            // Partial classes without [AutoInject] members of their own whose base, from another assembly, only has an injecting constructor.
+            var derived = context.SyntaxProvider.CreateSyntaxProvider(
+                (node, _) => node is ClassDeclarationSyntax c && c.BaseList != null && c.Modifiers.Any(m => m.IsKind(SyntaxKind.PartialKeyword)),
+                (ctx, _) => Build(ctx.SemanticModel.GetDeclaredSymbol(ctx.Node) as INamedTypeSymbol))
+                .Where(x => x.Hint != null)
+                .Collect();
+
+            context.RegisterSourceOutput(outputs.Combine(derived), (spc, pair) =>
             {
-                foreach (var item in items.GroupBy(i => i.Hint).Select(g => g.First()))
+                foreach (var item in pair.Left.Concat(pair.Right).GroupBy(i => i.Hint).Select(g => g.First()))
                     spc.AddSource(item.Hint, item.Source);
             });
         }
@@ -51,7 +58,8 @@ namespace Bit.SourceGenerators
         // A type gets a generated constructor when it (and all its containers) is a partial class with own [AutoInject] members.
         private static bool Eligible(INamedTypeSymbol type)
         {
-            if (type == null || type.TypeKind != TypeKind.Class || OwnMembers(type).Count == 0) return false;
+            if (type == null || type.TypeKind != TypeKind.Class) return false;
+            if (OwnMembers(type).Count == 0 && (MetadataBaseConstructor(type) == null || type.InstanceConstructors.Any(c => !c.IsImplicitlyDeclared))) return false;
             for (var t = type; t != null; t = t.ContainingType)
                 if (!IsPartial(t)) return false;
             return true;
@@ -67,8 +75,23 @@ namespace Bit.SourceGenerators
                 list.AddRange(AllMembers(type.BaseType, out _));
                 baseCount = list.Count;
             }
+            else if (MetadataBaseConstructor(type) is IMethodSymbol constructor)
+            {
+                list.AddRange(constructor.Parameters);
+                baseCount = list.Count;
+            }
             list.AddRange(OwnMembers(type));
             return list;
+        }
+
+        // The base's injecting constructor when the base comes from another assembly and has no parameterless one.
+        private static IMethodSymbol MetadataBaseConstructor(INamedTypeSymbol type)
+        {
+            var baseType = type.BaseType;
+            if (baseType == null || baseType.DeclaringSyntaxReferences.Length > 0) return null;
+            var constructors = baseType.InstanceConstructors.Where(c => c.DeclaredAccessibility != Accessibility.Private).ToList();
+            return constructors.Count == 0 || constructors.Any(c => c.Parameters.Length == 0) ? null
+                : constructors.OrderByDescending(c => c.Parameters.Length).First();
         }
 
         private static string ParamName(string name, HashSet<string> used)
@@ -96,7 +119,7 @@ namespace Bit.SourceGenerators
             var used = new HashSet<string>();
             var names = members.Select(m => ParamName(m.Name, used)).ToList();
             var parameters = members.Select((m, i) =>
-                (m is IFieldSymbol f ? f.Type : ((IPropertySymbol)m).Type).ToDisplayString(TypeFormat) + " " + names[i]);
+                (m is IFieldSymbol f ? f.Type : m is IParameterSymbol p ? p.Type : ((IPropertySymbol)m).Type).ToDisplayString(TypeFormat) + " " + names[i]);
 
             var containers = new List<INamedTypeSymbol>();
             for (var t = type; t != null; t = t.ContainingType) containers.Insert(0, t);

@@ -67,16 +67,15 @@ public sealed class HostApp
             .SelectMany(a => a.GetTypes()).Single(t => t.IsInterface && t.Name == interfaceName);
         var service = MauiApp.Services.GetRequiredService(type);
         var method = type.GetMethods().Single(m => m.Name == methodName && m.GetParameters().Length == arguments.Length);
-        var values = method.GetParameters().Select((p, i) => arguments[i].Deserialize(p.ParameterType, Json)).ToArray();
+        // A service that the web UI would hand over (null in the JSON) comes from the container.
+        var values = method.GetParameters().Select((p, i) => p.ParameterType.IsInterface && arguments[i].ValueKind == JsonValueKind.Null
+            ? MauiApp.Services.GetRequiredService(p.ParameterType) : arguments[i].Deserialize(p.ParameterType, Json)).ToArray();
         var result = method.Invoke(service, values);
+        if (result?.GetType().GetMethod("AsTask") is { } asTask) result = asTask.Invoke(result, null);
         if (result is Task task)
         {
             await task;
-            result = task.GetType().IsGenericType ? task.GetType().GetProperty("Result")!.GetValue(task) : null;
-        }
-        else if (result is not null && result.GetType().Name.StartsWith("ValueTask"))
-        {
-            result = await (dynamic)result;
+            result = method.ReturnType.IsGenericType ? task.GetType().GetProperty("Result")!.GetValue(task) : null;
         }
         await Settle();
         return result;
