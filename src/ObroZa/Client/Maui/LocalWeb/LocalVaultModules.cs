@@ -15,10 +15,26 @@ public abstract class LocalVaultModuleBase(IContainerService containerService, s
     internal const string FileKey = "fkfkkgkfejksafgkKMAADffffkla129mk101kka";
 
     private readonly Dictionary<string, byte[]> _files = new();
+    private bool _opened;
 
     public override bool IsFinalHandler => true;
 
-    protected IContainerService Container => containerService;
+    /// <summary>
+    /// The container, opened with its key on first use (and again if it was closed since).
+    /// </summary>
+    protected IContainerService Container
+    {
+        get
+        {
+            lock (_files)
+            {
+                // A container that was never opened has no vault yet: asking it Active would throw.
+                if (!_opened || !containerService.Active) containerService.Open(filePath, OpenKey, true);
+                _opened = true;
+                return containerService;
+            }
+        }
+    }
 
     /// <summary>
     /// A file of the container, read once; null when the container has no such file.
@@ -28,8 +44,7 @@ public abstract class LocalVaultModuleBase(IContainerService containerService, s
         lock (_files)
         {
             if (_files.TryGetValue(fileName, out var bytes)) return bytes;
-            if (!containerService.Active) containerService.Open(filePath, OpenKey, true);
-            if (!containerService.FileExists(fileName)) return null;
+            if (!Container.FileExists(fileName)) return null;
             using var stream = containerService.OpenFileEx(fileName, FileKey);
             using var memory = new MemoryStream();
             stream.CopyTo(memory);
@@ -60,9 +75,13 @@ public class LocalVideoVaultModule(IContainerService containerService, string ba
         if (range is not null && range.StartsWith("bytes="))
         {
             var parts = range["bytes=".Length..].Split('-');
-            if (parts[0].Length > 0) start = long.Parse(parts[0]);
-            if (parts[1].Length > 0) end = Math.Min(long.Parse(parts[1]), end);
-            if (parts[0].Length == 0) start = video.Length - long.Parse(parts[1]);
+            // "bytes=-n" asks for the last n bytes; otherwise "bytes=first-[last]".
+            if (parts[0].Length == 0) start = Math.Max(0, video.Length - long.Parse(parts[1]));
+            else
+            {
+                start = long.Parse(parts[0]);
+                if (parts[1].Length > 0) end = Math.Min(long.Parse(parts[1]), end);
+            }
             if (start > end || start < 0)
             {
                 context.Response.StatusCode = 416;

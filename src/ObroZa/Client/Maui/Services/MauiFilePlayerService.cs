@@ -60,9 +60,9 @@ public class MauiFilePlayerService : IFilePlayerService
     public async Task<string> GetPdfUri(string filePath, IContainerService containerService)
     {
         this.container = containerService;
-        container.Open(filePath, "r", false);
+        container.Open(filePath, LocalVaultModuleBase.OpenKey, false);
         var fileName = containerService.filename;
-        var fileStream = containerService.OpenFileEx(fileName, "r");
+        var fileStream = containerService.OpenFileEx(fileName, LocalVaultModuleBase.FileKey);
         var memoryStream = new MemoryStream();
         fileStream.CopyTo(memoryStream);
         // The whole file is held in memory and returned as base64 after the prefix.
