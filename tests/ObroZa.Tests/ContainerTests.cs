@@ -87,6 +87,15 @@ public class ContainerTests
     }
 
     [Fact]
+    public async Task PdfUriCarriesTheContainersFileAsData()
+    {
+        var app = TestApp.Start();
+        var path = RioFile.Write(TestApp.NewFolder());
+        var pdf = await app.Service<IFilePlayerService>().GetPdfUri(path, app.Service<IContainerService>());
+        Assert.Equal(App.VideoPlayback.StringTable.Lookup(30501) + Convert.ToBase64String(RioFile.Video), pdf);
+    }
+
+    [Fact]
     public async Task HtmlUriServesThePageAndTheFilesItLinks()
     {
         var app = TestApp.Start();
