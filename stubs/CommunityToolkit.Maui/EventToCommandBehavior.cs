@@ -21,7 +21,7 @@ public class EventToCommandBehavior : Behavior<VisualElement>
         BindingContext = bindable.BindingContext;
         bindable.BindingContextChanged += OnBindingContextChanged;
         _event = bindable.GetType().GetEvent(EventName) ?? throw new ArgumentException($"No event {EventName} on {bindable.GetType().Name}");
-        _handler = Delegate.CreateDelegate(_event.EventHandlerType!, this, nameof(OnEvent));
+        _handler = Delegate.CreateDelegate(_event.EventHandlerType!, this, typeof(EventToCommandBehavior).GetMethod(nameof(OnEvent), BindingFlags.NonPublic | BindingFlags.Instance)!);
         _event.AddEventHandler(bindable, _handler);
     }
 
