@@ -66,7 +66,7 @@ public partial class PlayAudioPage : ContentPage
 					if (ViewModel.ContentValidationTrackingModel.WatchTimeInHoursCreditForProduct > 0 && ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceForProduct <= 0)
 					{
 						mediaPlayerPlayAudio.Pause();
-						Application.Current.MainPage.DisplayAlert(ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceForProductMessage, ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceForProductTitle, "Ok");
+						Application.Current.MainPage.DisplayAlert(ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceForProductTitle, ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceForProductMessage, "Ok");
 
 						// Teardown is queued on the main thread; the return keeps this tick from
 						// running the later checks.
@@ -84,7 +84,7 @@ public partial class PlayAudioPage : ContentPage
 					if (ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceTotal <= 0)
 					{
 						mediaPlayerPlayAudio.Pause();
-						Application.Current.MainPage.DisplayAlert(ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceTotalMessage, ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceTotalTitle, "Ok");
+						Application.Current.MainPage.DisplayAlert(ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceTotalTitle, ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceTotalMessage, "Ok");
 
 						MainThread.BeginInvokeOnMainThread(() =>
 						{

@@ -97,7 +97,7 @@ namespace App.VideoPlayback
                         if (ViewModel.ContentValidationTrackingModel.WatchTimeInHoursCreditForProduct > 0 && ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceForProduct <= 0)
                         {
                             videoPlayer.Pause();
-                            _ = Application.Current.MainPage.DisplayAlert(ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceForProductMessage, ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceForProductTitle, "OK");
+                            _ = Application.Current.MainPage.DisplayAlert(ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceForProductTitle, ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceForProductMessage, "OK");
                             // The alert is only started, not awaited. Stopping, halting the timer
                             // and removing the page are queued on the main thread, and the return
                             // skips the 360-tick save for this tick.
@@ -114,7 +114,7 @@ namespace App.VideoPlayback
                         if (ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceTotal <= 0)
                         {
                             videoPlayer.Pause();
-                            _ = Application.Current.MainPage.DisplayAlert(ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceTotalMessage, ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceTotalTitle, "OK");
+                            _ = Application.Current.MainPage.DisplayAlert(ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceTotalTitle, ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceTotalMessage, "OK");
                             MainThread.BeginInvokeOnMainThread(() =>
                             {
                                 videoPlayer.Stop();

@@ -100,8 +100,8 @@ public partial class PlayVodPage : ContentPage
 						// Pausing first keeps playback from running on while the alert is shown.
 						Player.Pause();
 						Application.Current.MainPage.DisplayAlert(
-							PageModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceForProductMessage,
 							PageModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceForProductTitle,
+							PageModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceForProductMessage,
 							"Ok");
 						
 						// Stopping, clearing the source and removing the page are queued on the
@@ -120,8 +120,8 @@ public partial class PlayVodPage : ContentPage
 					{
 						Player.Pause();
 						Application.Current.MainPage.DisplayAlert(
-							PageModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceTotalMessage,
 							PageModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceTotalTitle,
+							PageModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceTotalMessage,
 							"Ok");
 						
 						MainThread.BeginInvokeOnMainThread(() =>
