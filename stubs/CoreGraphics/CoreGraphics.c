@@ -53,3 +53,10 @@ void HostSetDisplays(uint32_t count, const uint32_t *mirrorOf)
         for (int i = 0; i < registered; i++)
             callbacks[i](id, 0, callback_user_info[i]);
 }
+
+/* Host side: a new app in the same process starts with one display and no callbacks. */
+void HostReset(void)
+{
+    callback_count = 0;
+    HostSetDisplays(1, NULL);
+}

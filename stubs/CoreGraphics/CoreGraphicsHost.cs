@@ -38,6 +38,12 @@ public static class CoreGraphicsHost
         HostSetDisplays(count, mirrors);
     }
 
+    /// <summary>One display and no callbacks, as when a new app starts.</summary>
+    public static void Reset() => HostReset();
+
     [DllImport("CoreGraphics")]
     private static extern void HostSetDisplays(uint count, uint[]? mirrorOf);
+
+    [DllImport("CoreGraphics")]
+    private static extern void HostReset();
 }

@@ -31,6 +31,7 @@ public sealed class HostApp
     {
         HostPlatform.Install(dataFolder);
         CoreGraphicsStub.CoreGraphicsHost.MapFor(typeof(MauiProgram).Assembly);
+        CoreGraphicsStub.CoreGraphicsHost.Reset();
         var mauiApp = MauiProgram.CreateMauiApp();
         var services = new ServiceCollectionServiceProvider(mauiApp.Services);
         var context = new MauiContext(services);

@@ -86,7 +86,7 @@ public class DeviceAndFilesTests
         {
             var folder = TestApp.NewFolder();
             var app = TestApp.Start(folder);
-            await Task.Delay(3500);
+            for (var i = 0; i < 100 && app.Alerts.Count == 0; i++) await Task.Delay(100);
             Assert.Equal([AppStrings.NewVersionIsAvailable], app.Alerts.Select(a => a.Split(" | ")[0]));
 
             var again = TestApp.Start(folder);
