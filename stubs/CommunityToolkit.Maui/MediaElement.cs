@@ -38,8 +38,7 @@ namespace CommunityToolkit.Maui.Views
             nameof(ShouldShowPlaybackControls), typeof(bool), typeof(MediaElement), true);
 
         public static readonly BindableProperty SpeedProperty = BindableProperty.Create(
-            nameof(Speed), typeof(double), typeof(MediaElement), 1.0,
-            propertyChanged: (b, o, _) => ((MediaElement)b).OnSpeedChanged((double)o));
+            nameof(Speed), typeof(double), typeof(MediaElement), 1.0);
 
         static readonly BindablePropertyKey CurrentStatePropertyKey = BindableProperty.CreateReadOnly(
             nameof(CurrentState), typeof(MediaElementState), typeof(MediaElement), MediaElementState.None);
@@ -47,7 +46,6 @@ namespace CommunityToolkit.Maui.Views
         public static readonly BindableProperty CurrentStateProperty = CurrentStatePropertyKey.BindableProperty;
 
         readonly Stopwatch clock = new();
-        TimeSpan playedBefore; // position gathered before the clock's current run, already scaled by Speed
 
         public event EventHandler<MediaStateChangedEventArgs>? StateChanged;
 
@@ -57,8 +55,8 @@ namespace CommunityToolkit.Maui.Views
         public double Speed { get => (double)GetValue(SpeedProperty); set => SetValue(SpeedProperty, value); }
         public MediaElementState CurrentState => (MediaElementState)GetValue(CurrentStateProperty);
 
-        /// <summary>Time spent in Playing so far, scaled by Speed; nothing is decoded.</summary>
-        public TimeSpan Position => playedBefore + clock.Elapsed * Speed;
+        /// <summary>Time spent in Playing so far; nothing is decoded.</summary>
+        public TimeSpan Position => clock.Elapsed;
 
         bool HasSource => !string.IsNullOrEmpty(Source);
 
@@ -74,22 +72,20 @@ namespace CommunityToolkit.Maui.Views
         {
             if (CurrentState != MediaElementState.Playing)
                 return;
-            Fold();
+            clock.Stop();
             SetState(MediaElementState.Paused);
         }
 
         public void Stop()
         {
-            Fold();
-            playedBefore = TimeSpan.Zero;
+            clock.Reset();
             if (HasSource)
                 SetState(MediaElementState.Stopped);
         }
 
         void OnSourceChanged(string? source)
         {
-            Fold();
-            playedBefore = TimeSpan.Zero;
+            clock.Reset();
             if (string.IsNullOrEmpty(source))
             {
                 SetState(MediaElementState.None);
@@ -100,23 +96,6 @@ namespace CommunityToolkit.Maui.Views
                 Play();
             else
                 SetState(MediaElementState.Stopped);
-        }
-
-        void OnSpeedChanged(double oldSpeed)
-        {
-            // Keep what was played at the old speed, then count on at the new one.
-            var running = clock.IsRunning;
-            playedBefore += clock.Elapsed * oldSpeed;
-            clock.Reset();
-            if (running)
-                clock.Start();
-        }
-
-        // Stops the clock and moves its time into playedBefore.
-        void Fold()
-        {
-            playedBefore += clock.Elapsed * Speed;
-            clock.Reset();
         }
 
         void SetState(MediaElementState state)
