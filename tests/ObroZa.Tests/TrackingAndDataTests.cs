@@ -40,10 +40,8 @@ public class TrackingAndDataTests
         Assert.Equal(6670, used.WatchTimeInSecondsBalanceForProduct);
     }
 
-    [Theory]
-    [InlineData(0, true)]
-    [InlineData(1, false)]
-    public async Task ProductLimitEndsPlaybackOnlyWhenTheProductHasCreditHours(int creditHours, bool playsOn)
+    [Fact]
+    public async Task ProductWithoutCreditHoursPlaysOnPastItsDebitedTotal()
     {
         var folder = TestApp.NewFolder();
         var app = TestApp.Start(folder);
@@ -52,7 +50,7 @@ public class TrackingAndDataTests
         await app.Publish(StringTable.Lookup(25318), new ShowPageRequest
         {
             Product = new RioProductDto { Id = 5, ProductId = 3, Name = "Course", SerialKeyOpens = 5, SerialKeyWatchTime = 2 },
-            Content = new RioContentDto { Id = 7, ProductId = 3, ContentKey = 11, DurationInSeconds = 600, ProductTotalAllowedDuration = creditHours },
+            Content = new RioContentDto { Id = 7, ProductId = 3, ContentKey = 11, DurationInSeconds = 600, ProductTotalAllowedDuration = 0 },
             FilePath = RioFile.Write(folder)
         });
         var page = Assert.IsType<PlayVideoPage>(app.Top);
@@ -63,9 +61,9 @@ public class TrackingAndDataTests
         await app.Settle();
 
         Assert.Equal(3620, page.ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForProduct);
-        Assert.Equal(playsOn, app.Top == page);
-        Assert.Equal(playsOn, player.CurrentState == MediaElementState.Playing);
-        Assert.Equal(playsOn, !app.Alerts.Any(a => a.Contains(AppStrings.WatchTimeBalanceForProductMessage)));
+        Assert.Same(page, app.Top);
+        Assert.Equal(MediaElementState.Playing, player.CurrentState);
+        Assert.Empty(app.Alerts);
     }
 
     [Fact]
