@@ -116,6 +116,25 @@ public class DownloadTests : IDisposable
     }
 
     [Fact]
+    public async Task ResumeWithNoSavedPackageStartsAfreshWithOneHandlerThatPausesAndResumes()
+    {
+        var (app, service, content) = Begin();
+        await service.ResumeDownload(content, Product());
+        var package = Assert.Single(Holder.DownloadList).GetDownloadService.Package;
+        await Until(() => package.ReceivedBytesSize > 0);
+
+        await service.PauseDownload(content);
+        var paused = new FileInfo(package.FileName).Length;
+        await Task.Delay(200);
+        Assert.Equal(paused, new FileInfo(package.FileName).Length);
+        await service.ResumeDownload(content, Product());
+
+        await Until(() => package.IsSaveComplete);
+        Assert.Equal(Data, File.ReadAllBytes(package.FileName));
+        Assert.Empty(app.Alerts);
+    }
+
+    [Fact]
     public async Task StopCancelsTheDownloadAndRemovesItsFile()
     {
         var (_, service, content) = Begin();

@@ -4,6 +4,7 @@ using CommunityToolkit.Maui.Core.Primitives;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Extensions.Configuration;
 using ObroZa.Client.Core.Services.Contracts;
+using ObroZa.Client.Maui.PageModels;
 using ObroZa.Shared.Dtos;
 using ObroZa.Shared.Dtos.PageDtos;
 using ObroZa.Shared.Resources;
@@ -36,6 +37,17 @@ public class PlaybackTests
 
     static MediaElement Player(Page page) => page.GetVisualTreeDescendants().OfType<MediaElement>().Single();
 
+    // After the page is popped, its player is stopped: 30 more ticks debit nothing and show no alert.
+    static async Task ClosedPageDebitsNoMore(HostApp app, ContentValidationTrackingModel model)
+    {
+        var debit = model.WatchTimeInSecondsDebitForProduct;
+        await app.Back();
+        HostDispatcher.Instance.Step(30);
+        await app.Settle();
+        Assert.Equal(debit, model.WatchTimeInSecondsDebitForProduct);
+        Assert.Empty(app.Alerts);
+    }
+
     [Theory]
     [InlineData(25318, typeof(PlayVideoPage))]
     [InlineData(25410, typeof(PlayAudioPage))]
@@ -49,6 +61,8 @@ public class PlaybackTests
         Assert.Equal(MediaElementState.Playing, player.CurrentState);
         using var http = new HttpClient();
         Assert.Equal(RioFile.Video, await http.GetByteArrayAsync(player.Source));
+        HostDispatcher.Instance.Step(2);
+        await ClosedPageDebitsNoMore(app, ((PlayVideoPageModel)app.Top.BindingContext).ContentValidationTrackingModel);
     }
 
     [Theory]
@@ -120,6 +134,11 @@ public class PlaybackTests
         Assert.IsType<PlayVodPage>(app.Top);
         Assert.Equal(link, Player(app.Top).Source);
         Assert.Equal(link, await app.Service<IPlayerJSService>().GetUrl(request.Content, request.Product));
+
+        // The save on disappearing still sees the debit made before the close.
+        HostDispatcher.Instance.Step(30);
+        await ClosedPageDebitsNoMore(app, ((PlayVodPage)app.Top).PageModel.ContentValidationTrackingModel);
+        Assert.Equal(30, (await app.Service<IDataService>().GetAnalyticsDetailsById(7, 3, UserId, 1))?.WatchTimeInSecondsDetails);
     }
 
     [Fact]

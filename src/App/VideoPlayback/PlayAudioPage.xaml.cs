@@ -118,6 +118,7 @@ public partial class PlayAudioPage : ContentPage
 
 	private void ContentPage_Unloaded(object sender, EventArgs e)
 	{
+		mediaPlayerPlayAudio.Stop();
 		// The native player handler is disconnected on unload; if it was never attached there is
 		// nothing to release.
 		ViewModel.OnPageDisappearing();

@@ -139,6 +139,7 @@ namespace App.VideoPlayback
 
         private void Video_Unloaded(object sender, EventArgs e)
         {
+            videoPlayer.Stop();
             ViewModel.OnPageDisappearing();
             // Handler may be null once the element is detached, hence the conditional call.
             videoPlayer.Handler?.DisconnectHandler();

@@ -177,6 +177,7 @@ public partial class PlayVodPage : ContentPage
 	void OnPageUnloaded(object? sender, EventArgs e)
 	{
 		// Disconnecting the handler releases the native player when the page unloads.
+		Player.Stop();
 		Player.Handler?.DisconnectHandler();
 	}
 

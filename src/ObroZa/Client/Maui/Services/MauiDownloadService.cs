@@ -431,6 +431,7 @@ namespace ObroZa.Client.Maui.Services
                 handler.GetDownloadService.DownloadFileTaskAsync(package, handler.GetCancellationToken.Token);
             else
             {
+                Holder.DownloadList.Remove(handler);
                 await RemoveFile(contentDto);
                 await DownloadFile(contentDto, productDto);
             }
