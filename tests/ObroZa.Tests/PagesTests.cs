@@ -43,8 +43,18 @@ public class PagesTests
         Assert.Equal(RioFile.Html, await http.GetStringAsync(Url(page, "webView")));
         Assert.Equal("body { color: black; }", await http.GetStringAsync(Url(page, "webView") + "css/site.css"));
         Assert.Equal(1, (await app.Service<IDataService>().GetAnalyticsDetailsById(7, 3, 5, 1))!.OpensDetails);
+        ((IWebViewController)page.FindByName<WebView>("webView")).SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, null, Url(page, "webView"), WebNavigationResult.Failure));
+        await app.Settle();
+        Assert.Equal($"{StringTable.Lookup(29360)} | Failure", Assert.Single(app.Alerts));
 
+        // Closing the page stops serving it; a second open serves it again on a new address.
+        var address = Url(page, "webView")!;
         await app.Back();
+        Assert.Null((await Assert.ThrowsAsync<HttpRequestException>(() => http.GetStringAsync(address))).StatusCode);
+        await app.Publish(StringTable.Lookup(25286), Html(path));
+        Assert.Equal(RioFile.Html, await http.GetStringAsync(Url(app.Top, "webView")));
+        await app.Back();
+        app.Alerts.Clear();
         await app.Publish(StringTable.Lookup(25286), Html(path, expired: true));
         Assert.StartsWith("Dein Produkt ist abgelaufen! |", Assert.Single(app.Alerts));
         Assert.Null(Url(app.Top, "webView"));

@@ -69,7 +69,7 @@ public partial class WebPageViewModel : ObservableObject
             this.IsBusy = false;
             if (obj.Result != WebNavigationResult.Success)
             {
-                await Shell.Current.DisplayAlert(StringTable.Lookup(29360), obj.Result.ToString(), StringTable.Lookup(29314));
+                await Application.Current.MainPage.DisplayAlert(StringTable.Lookup(29360), obj.Result.ToString(), StringTable.Lookup(29314));
             }
         }
         catch (Exception)

@@ -20,7 +20,7 @@ public abstract class LocalVaultModuleBase(IContainerService containerService, s
     public override bool IsFinalHandler => true;
 
     /// <summary>
-    /// The container, opened with its key on first use (and again if it was closed since).
+    /// The container, opened with its key on first use only; once closed, it is not opened again.
     /// </summary>
     protected IContainerService Container
     {
@@ -28,8 +28,7 @@ public abstract class LocalVaultModuleBase(IContainerService containerService, s
         {
             lock (_files)
             {
-                // A container that was never opened has no vault yet: asking it Active would throw.
-                if (!_opened || !containerService.Active) containerService.Open(filePath, OpenKey, true);
+                if (!_opened) containerService.Open(filePath, OpenKey, true);
                 _opened = true;
                 return containerService;
             }

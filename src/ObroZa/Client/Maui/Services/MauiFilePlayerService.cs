@@ -26,11 +26,11 @@ public class MauiFilePlayerService : IFilePlayerService
             // StartNew with an async lambda returns once the lambda hits its first await, so the
             // caller gets the URL while the server keeps running in the background until it is
             // disposed.
-            using (var webServer = new WebServer(HttpListenerMode.EmbedIO, url))
+            using (_webServer = new WebServer(HttpListenerMode.EmbedIO, url))
             {
-                webServer.WithModule(
+                _webServer.WithModule(
                     new LocalWebVaultModule(containerService, "/", filePath));
-                await webServer.RunAsync();
+                await _webServer.RunAsync();
             }
         });
         return url;
