@@ -48,7 +48,15 @@ public sealed class HostApp
         return host;
     }
 
-    public T Service<T>() where T : notnull => MauiApp.Services.GetRequiredService<T>();
+    private readonly Dictionary<Type, object> _services = new();
+
+    /// <summary>
+    /// The first object got for a type, kept for the whole run, as a web UI component keeps the service injected into it.
+    /// </summary>
+    public object Service(Type type) =>
+        _services.TryGetValue(type, out var service) ? service : _services[type] = MauiApp.Services.GetRequiredService(type);
+
+    public T Service<T>() where T : notnull => (T)Service(typeof(T));
 
     /// <summary>
     /// Publishes a message as the web UI would, then waits until the app has settled.
@@ -66,11 +74,11 @@ public sealed class HostApp
     {
         var type = new[] { typeof(IPubSubService).Assembly, typeof(MauiProgram).Assembly, typeof(ObroZa.Shared.Dtos.AppConstants).Assembly }
             .SelectMany(a => a.GetTypes()).Single(t => t.IsInterface && t.Name == interfaceName);
-        var service = MauiApp.Services.GetRequiredService(type);
+        var service = Service(type);
         var method = type.GetMethods().Single(m => m.Name == methodName && m.GetParameters().Length == arguments.Length);
-        // A service that the web UI would hand over (null in the JSON) comes from the container.
+        // A service that the web UI would hand over (null in the JSON) is the one kept for its interface.
         var values = method.GetParameters().Select((p, i) => p.ParameterType.IsInterface && arguments[i].ValueKind == JsonValueKind.Null
-            ? MauiApp.Services.GetRequiredService(p.ParameterType) : arguments[i].Deserialize(p.ParameterType, Json)).ToArray();
+            ? Service(p.ParameterType) : arguments[i].Deserialize(p.ParameterType, Json)).ToArray();
         var result = method.Invoke(service, values);
         if (result?.GetType().GetMethod("AsTask") is { } asTask) result = asTask.Invoke(result, null);
         if (result is Task task)

@@ -4,6 +4,7 @@
 //   call <Interface>.<Method> <json array of arguments>
 //   pick <path>...
 //   back
+//   displays <ids>
 using System.Text.Json;
 using MacHost;
 using Microsoft.Extensions.Configuration;
@@ -11,10 +12,11 @@ using ObroZa.Shared;
 
 HostDispatcher.RealTime = true;
 var dataFolder = Environment.GetEnvironmentVariable("OBROZA_DATA_FOLDER") ?? Path.Combine(Environment.CurrentDirectory, ".obroza-data");
-var displays = (Environment.GetEnvironmentVariable("OBROZA_DISPLAYS") ?? "0").Split(',').Select(uint.Parse).ToArray();
 
 var host = HostApp.Start(dataFolder);
-CoreGraphicsStub.CoreGraphicsHost.SetDisplays((uint)displays.Length, displays);
+SetDisplays(Environment.GetEnvironmentVariable("OBROZA_DISPLAYS") ?? "0");
+// As AppDelegate.FinishedLaunching does: its display-reconfiguration callback runs the mirroring check for the run.
+var screenCapture = new ObroZa.Client.Maui.Platforms.MacCatalyst.ScreenCaptureService();
 using var apiServer = ApiServer.ApiServerHost.Start(host.Service<IConfiguration>().GetApiServerAddress(), Path.Combine(AppContext.BaseDirectory, "catalogue.json"));
 await host.Settle();
 Console.WriteLine(host.Describe());
@@ -43,6 +45,9 @@ while (Console.ReadLine() is { } line)
             case "back":
                 await host.Back();
                 break;
+            case "displays":
+                SetDisplays(parts[1]);
+                break;
             default:
                 Console.WriteLine("unknown command");
                 continue;
@@ -57,4 +62,12 @@ while (Console.ReadLine() is { } line)
 
 while (host.Navigation.Navigation.NavigationStack.Count > 1) await host.Back();
 Console.WriteLine(host.Describe());
+GC.KeepAlive(screenCapture);
 return 0;
+
+// One entry per display, the id it mirrors or 0 (e.g. "0,1"), as plugging or mirroring a screen would change them.
+static void SetDisplays(string ids)
+{
+    var mirrorOf = ids.Split(',').Select(uint.Parse).ToArray();
+    CoreGraphicsStub.CoreGraphicsHost.SetDisplays((uint)mirrorOf.Length, mirrorOf);
+}

@@ -49,7 +49,7 @@ public class Cbvault : IDisposable
             if (string.IsNullOrEmpty(VaultFile)) throw new CBFSVaultException("VaultFile is not set.");
             if (!File.Exists(VaultFile))
             {
-                if (openMode != 0) throw new CBFSVaultException($"Vault file not found: {VaultFile}", new FileNotFoundException(null, VaultFile));
+                if (openMode != 0) throw new CBFSVaultException($"Vault file not found: {VaultFile}");
                 using (var fs = new FileStream(VaultFile, FileMode.CreateNew, FileAccess.Write))
                 using (new ZipArchive(fs, ZipArchiveMode.Create)) { }
             }
