@@ -23,10 +23,3 @@ public class DownloadStartedEventArgs : EventArgs
     public string FileName { get; set; }
     public long TotalBytesToReceive { get; set; }
 }
-
-public class DownloadProgressChangedEventArgs : EventArgs
-{
-    public double ProgressPercentage { get; set; }
-    public long ReceivedBytesSize { get; set; }
-    public long TotalBytesToReceive { get; set; }
-}

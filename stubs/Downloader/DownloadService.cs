@@ -1,12 +1,11 @@
 // Stand-in for the Downloader package (not served here): real HTTP downloads with byte ranges, pause, cancel and resume from a package.
-using System.ComponentModel;
 using System.Net;
 using System.Net.Http.Headers;
 
 namespace Downloader;
 
 /// <summary>Downloads one file at a time over HTTP; supports pause, cancel and resume (via a Range request).</summary>
-public class DownloadService : IDisposable
+public class DownloadService
 {
     private const int BufferSize = 8 * 1024;
     private readonly HttpClient _client = new();
@@ -15,25 +14,17 @@ public class DownloadService : IDisposable
     private TaskCompletionSource _pauseGate;   // non-null while paused
     private Task _running = Task.CompletedTask; // completes once the current transfer has fully stopped
     private volatile bool _busy;
-    private bool _disposed;
 
     public DownloadPackage Package { get; private set; }
     public bool IsBusy => _busy;
-    public bool IsPaused => _pauseGate != null;
 
     public event EventHandler<DownloadStartedEventArgs> DownloadStarted;
-    public event EventHandler<DownloadProgressChangedEventArgs> DownloadProgressChanged;
-    public event EventHandler<AsyncCompletedEventArgs> DownloadFileCompleted;
-
-    public Task DownloadFileTaskAsync(string address, string fileName, CancellationToken cancellationToken = default)
-        => DownloadFileTaskAsync(new DownloadPackage { Address = address, FileName = fileName, Status = DownloadStatus.Created }, cancellationToken);
 
     public Task DownloadFileTaskAsync(DownloadPackage package, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(package);
         lock (_lock)
         {
-            ObjectDisposedException.ThrowIf(_disposed, this);
             if (_busy) throw new InvalidOperationException("A download is already running on this DownloadService.");
             _busy = true;
             _pauseGate = null;
@@ -52,8 +43,6 @@ public class DownloadService : IDisposable
         await Task.Yield(); // never run the transfer synchronously inside the caller's lock
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(own, caller);
         var token = linked.Token;
-        Exception error = null;
-        bool cancelled = false;
         try
         {
             var dir = Path.GetDirectoryName(Path.GetFullPath(package.FileName));
@@ -94,12 +83,6 @@ public class DownloadService : IDisposable
                     await file.WriteAsync(buffer.AsMemory(0, read), CancellationToken.None);
                     package.ReceivedBytesSize += read;
                     package.SaveProgress = Percent(package.ReceivedBytesSize, total);
-                    DownloadProgressChanged?.Invoke(this, new DownloadProgressChangedEventArgs
-                    {
-                        ProgressPercentage = package.SaveProgress,
-                        ReceivedBytesSize = package.ReceivedBytesSize,
-                        TotalBytesToReceive = total,
-                    });
                 }
                 await file.FlushAsync(CancellationToken.None);
             }
@@ -113,20 +96,16 @@ public class DownloadService : IDisposable
         }
         catch (Exception) when (token.IsCancellationRequested) // cancellation may also surface as IO/disposed errors
         {
-            cancelled = true;
-            package.Status = IsPaused ? DownloadStatus.Paused : DownloadStatus.Stopped;
+            package.Status = _pauseGate != null ? DownloadStatus.Paused : DownloadStatus.Stopped;
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            error = ex;
             package.Status = DownloadStatus.Failed;
         }
         finally
         {
             _busy = false;
         }
-        try { DownloadFileCompleted?.Invoke(this, new AsyncCompletedEventArgs(error, cancelled, package)); }
-        catch { /* a faulty handler must not make this method throw */ }
     }
 
     private static double Percent(long received, long total) => total > 0 ? Math.Min(100.0, 100.0 * received / total) : 0;
@@ -135,14 +114,6 @@ public class DownloadService : IDisposable
     {
         lock (_lock) _pauseGate ??= new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         if (_busy && Package != null) Package.Status = DownloadStatus.Paused;
-    }
-
-    public void Resume()
-    {
-        TaskCompletionSource gate;
-        lock (_lock) { gate = _pauseGate; _pauseGate = null; }
-        gate?.TrySetResult();
-        if (_busy && Package?.Status == DownloadStatus.Paused) Package.Status = DownloadStatus.Running;
     }
 
     public void CancelAsync()
@@ -159,18 +130,5 @@ public class DownloadService : IDisposable
         lock (_lock) running = _running;
         CancelAsync();
         await running;
-    }
-
-    public void Dispose()
-    {
-        lock (_lock)
-        {
-            if (_disposed) return;
-            _disposed = true;
-        }
-        CancelAsync();
-        _client.Dispose();
-        _cts?.Dispose();
-        GC.SuppressFinalize(this);
     }
 }

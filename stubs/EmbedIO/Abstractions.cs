@@ -4,7 +4,7 @@ using System.Net;
 
 namespace EmbedIO;
 
-public enum HttpListenerMode { EmbedIO, Microsoft }
+public enum HttpListenerMode { EmbedIO }
 
 public enum HttpVerbs { Any, Delete, Get, Head, Options, Patch, Post, Put }
 
@@ -38,9 +38,7 @@ public interface IHttpContext
 
 public interface IHttpRequest
 {
-    string HttpMethod { get; }
     HttpVerbs HttpVerb { get; }
-    Uri Url { get; }
     NameValueCollection Headers { get; }
     NameValueCollection QueryString { get; }
     Stream InputStream { get; }
@@ -53,7 +51,6 @@ public interface IHttpResponse
     long ContentLength64 { get; set; }
     WebHeaderCollection Headers { get; }
     Stream OutputStream { get; }
-    bool SendChunked { get; set; }
 }
 
 internal sealed class ListenerContext(HttpListenerContext inner, string requestedPath, CancellationToken token) : IHttpContext
@@ -66,9 +63,7 @@ internal sealed class ListenerContext(HttpListenerContext inner, string requeste
 
 internal sealed class ListenerRequest(HttpListenerRequest inner) : IHttpRequest
 {
-    public string HttpMethod => inner.HttpMethod;
     public HttpVerbs HttpVerb => Enum.TryParse<HttpVerbs>(inner.HttpMethod, true, out var verb) ? verb : HttpVerbs.Any;
-    public Uri Url => inner.Url;
     public NameValueCollection Headers => inner.Headers;
     public NameValueCollection QueryString => inner.QueryString;
     public Stream InputStream => inner.InputStream;
@@ -81,5 +76,4 @@ internal sealed class ListenerResponse(HttpListenerResponse inner) : IHttpRespon
     public long ContentLength64 { get => inner.ContentLength64; set => inner.ContentLength64 = value; }
     public WebHeaderCollection Headers => inner.Headers;
     public Stream OutputStream => inner.OutputStream;
-    public bool SendChunked { get => inner.SendChunked; set => inner.SendChunked = value; }
 }

@@ -1,7 +1,6 @@
 // Stand-in for the EmbedIO package (not served here): attribute-routed Web API controllers.
 using System.Globalization;
 using System.Reflection;
-using System.Text.Json;
 using EmbedIO.Routing;
 
 namespace EmbedIO.Routing
@@ -57,24 +56,9 @@ namespace EmbedIO.WebApi
             var controller = factory();
             controller.HttpContext = context;
             var args = method.GetParameters().Select(p => Bind(p, context.Request)).ToArray();
-            var result = method.Invoke(controller, BindingFlags.DoNotWrapExceptions, null, args, null);
-
-            var returnType = method.ReturnType;
-            if (result is Task task)
-            {
+            // Every controller writes its own response and returns a plain Task.
+            if (method.Invoke(controller, BindingFlags.DoNotWrapExceptions, null, args, null) is Task task)
                 await task.ConfigureAwait(false);
-                if (!returnType.IsGenericType) return;
-                result = returnType.GetProperty("Result")!.GetValue(task);
-            }
-            else if (returnType == typeof(void))
-            {
-                return;
-            }
-
-            var body = JsonSerializer.SerializeToUtf8Bytes(result, result?.GetType() ?? typeof(object));
-            context.Response.ContentType = "application/json";
-            context.Response.ContentLength64 = body.Length;
-            await context.Response.OutputStream.WriteAsync(body, context.CancellationToken).ConfigureAwait(false);
         }
 
         private static string Normalize(string route)

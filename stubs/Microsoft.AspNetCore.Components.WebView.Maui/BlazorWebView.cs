@@ -14,7 +14,6 @@ namespace Microsoft.AspNetCore.Components.WebView.Maui
     public class RootComponent
     {
         public string Selector { get; set; }
-        public Type ComponentType { get; set; }
         public IDictionary<string, object?>? Parameters { get; set; }
     }
 

@@ -40,19 +40,14 @@ public class Cbvault : IDisposable
     public bool Active { get; private set; }
     public bool IsCorrupted { get; private set; }
 
-    /// <summary>openMode 2 = open existing (throws if missing); 0 = create (an empty vault when missing).</summary>
+    /// <summary>Opens the existing vault file (throws if it is missing); the app only opens existing vaults.</summary>
     public void OpenVault(int openMode, int journalingMode)
     {
         lock (_gate)
         {
             CloseVault();
             if (string.IsNullOrEmpty(VaultFile)) throw new CBFSVaultException("VaultFile is not set.");
-            if (!File.Exists(VaultFile))
-            {
-                if (openMode != 0) throw new CBFSVaultException($"Vault file not found: {VaultFile}");
-                using (var fs = new FileStream(VaultFile, FileMode.CreateNew, FileAccess.Write))
-                using (new ZipArchive(fs, ZipArchiveMode.Create)) { }
-            }
+            if (!File.Exists(VaultFile)) throw new CBFSVaultException($"Vault file not found: {VaultFile}");
             try
             {
                 OpenReader();

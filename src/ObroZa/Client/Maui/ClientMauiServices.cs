@@ -28,10 +28,8 @@ public static class ClientMauiServiceCollectionExtensions
         services.AddTransient<PlayVodPage>();
         services.AddTransient<ShowHtmlPage>();
         services.AddTransient<McqWebPage>();
-        services.AddTransient<ZoomPage>();
 
         services.AddTransient<PlayVideoPageModel>();
-        services.AddTransient<PlayAudioPageModel>();
         services.AddTransient<PlayVodPageModel>();
         services.AddTransient<McqWebPageModel>();
         services.AddTransient<ZoomPageModel>();

@@ -31,7 +31,6 @@ public class DownloadItem
 public class DownloadHandler(int? contentId, int productId)
 {
     public int? GetContentId => contentId;
-    public int GetProductId => productId;
     public DownloadService GetDownloadService { get; } = new();
     public CancellationTokenSource GetCancellationToken { get; } = new();
     public DownloadItem DownloadItem { get; set; }

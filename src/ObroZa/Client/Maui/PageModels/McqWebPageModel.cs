@@ -98,8 +98,8 @@ namespace ObroZa.Client.Maui.PageModels
 
         public async Task<string> ShowReport()
         {
-            // The report uses the highest Id with EStatus 1 or 8, else 0. It sends no Row, email
-            // or tbl values of its own, and errors reach the caller.
+            // The report uses the highest Id with EStatus 1 or 8, else 0. It sends no Row or tbl,
+            // sends the token as sname and email, and errors reach the caller.
             var reportAttemptId = examDetails.examAttemptList.ExamAttempts.Where(x => x.EStatus == 1 || x.EStatus == 8).Any() ? examDetails.examAttemptList.ExamAttempts.Where(x => x.EStatus == 1 || x.EStatus == 8).Max(x => x.Id) : 0;
 
             var abArr = await _authTokenProvider.GetAccessTokenAsync();
