@@ -72,6 +72,12 @@ public class PagesTests
         Assert.Single(app.Navigation.Navigation.NavigationStack);
         Assert.Equal("", page.ViewModel.Source);
         Assert.False(app.Service<IScreenSecurity>().IsProtectionEnabled);
+
+        // Built with the view model alone, the page still protects the screen while shown.
+        await app.Navigation.PushAsync(new ShowHtmlPage(app.MauiApp.Services.GetRequiredService<WebPageViewModel>()));
+        Assert.True(app.Service<IScreenSecurity>().IsProtectionEnabled);
+        await app.Back();
+        Assert.False(app.Service<IScreenSecurity>().IsProtectionEnabled);
     }
 
     [Theory]

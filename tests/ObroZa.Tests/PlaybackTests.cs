@@ -37,11 +37,12 @@ public class PlaybackTests
 
     static MediaElement Player(Page page) => page.GetVisualTreeDescendants().OfType<MediaElement>().Single();
 
-    // After the page is popped, its player is stopped: 30 more ticks debit nothing and show no alert.
+    // After the page is popped, its player and timer are stopped: 30 more ticks debit nothing and show no alert.
     static async Task ClosedPageDebitsNoMore(HostApp app, ContentValidationTrackingModel model)
     {
         var debit = model.WatchTimeInSecondsDebitForProduct;
         await app.Back();
+        Assert.DoesNotContain(HostDispatcher.Instance.Timers, timer => timer.IsRunning);
         HostDispatcher.Instance.Step(30);
         await app.Settle();
         Assert.Equal(debit, model.WatchTimeInSecondsDebitForProduct);

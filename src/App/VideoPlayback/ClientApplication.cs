@@ -109,7 +109,7 @@ public partial class ClientApplication : Application
                 tmp.Add(dto!);
             });
 
-            var dbContext = await _dbContextFactory!.CreateDbContextAsync();
+            await using var dbContext = await _dbContextFactory!.CreateDbContextAsync();
             // ExecuteDeleteAsync clears the table at once, so after the add only the current
             // unfinished set remains.
             await dbContext.DownloadPackages.ExecuteDeleteAsync();

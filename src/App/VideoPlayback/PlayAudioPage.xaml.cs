@@ -8,7 +8,7 @@ public partial class PlayAudioPage : ContentPage
 {
 	private int _playbackCounter;
 	private long _watchTimeInSecondsRefresh;
-	private readonly IDispatcherTimer _clock;
+	private IDispatcherTimer _clock;
 
 	private readonly IRelayCommand _pauseCommand;
 
@@ -25,13 +25,13 @@ public partial class PlayAudioPage : ContentPage
 
 	private void BuildAndStartClock(IDispatcherTimer dispatcherTimer)
 	{
-		dispatcherTimer = Application.Current.Dispatcher.CreateTimer();
+		dispatcherTimer = _clock = Application.Current.Dispatcher.CreateTimer();
 		dispatcherTimer.Interval = TimeSpan.FromMilliseconds(1000);
 		dispatcherTimer.Tick += new EventHandler((object? sender, EventArgs e) => {
 
 			if (mediaPlayerPlayAudio.CurrentState == CommunityToolkit.Maui.Core.Primitives.MediaElementState.Playing)
 			{
-				_watchTimeInSecondsRefresh = (long)((mediaPlayerPlayAudio.Position.TotalSeconds) * 0.001);
+				_watchTimeInSecondsRefresh = (long)(mediaPlayerPlayAudio.Position.TotalSeconds);
 				_playbackCounter++;
 
 				// Every 30 playing ticks, about 30 seconds of playback, the three debit counters
@@ -119,6 +119,7 @@ public partial class PlayAudioPage : ContentPage
 	private void ContentPage_Unloaded(object sender, EventArgs e)
 	{
 		mediaPlayerPlayAudio.Stop();
+		_clock.Stop();
 		// The native player handler is disconnected on unload; if it was never attached there is
 		// nothing to release.
 		ViewModel.OnPageDisappearing();

@@ -19,7 +19,7 @@ namespace App.VideoPlayback
 
     public partial class PlayVideoPage : ContentPage
     {
-        private readonly IDispatcherTimer dispatchTimer;
+        private IDispatcherTimer dispatchTimer;
 
         int counter = 0;
 
@@ -57,7 +57,7 @@ namespace App.VideoPlayback
 
         private void StartTimer(IDispatcherTimer ron)
         {
-            ron = Microsoft.Maui.Controls.Application.Current.Dispatcher.CreateTimer();
+            ron = dispatchTimer = Microsoft.Maui.Controls.Application.Current.Dispatcher.CreateTimer();
             ron.Interval = TimeSpan.FromMilliseconds(1000);
             ron.Tick += (sender, eu) =>
             {
@@ -66,7 +66,7 @@ namespace App.VideoPlayback
                 if (videoPlayer.CurrentState == MediaElementState.Playing)
                 {
                     // Rounding down
-                    secondsCounterTotal = (long)(videoPlayer.Position.TotalSeconds * 0.001);
+                    secondsCounterTotal = (long)videoPlayer.Position.TotalSeconds;
                     counter++;
 
                     // Debits are taken in 30-tick blocks, so up to 29 playing seconds before
@@ -140,6 +140,7 @@ namespace App.VideoPlayback
         private void Video_Unloaded(object sender, EventArgs e)
         {
             videoPlayer.Stop();
+            dispatchTimer.Stop();
             ViewModel.OnPageDisappearing();
             // Handler may be null once the element is detached, hence the conditional call.
             videoPlayer.Handler?.DisconnectHandler();

@@ -16,10 +16,9 @@ public partial class PlayVodPage : ContentPage
 	long originatedwatchtimeinseconds = 0;
 
 	/// <summary>
-	/// Stays unassigned here, since StartTimer assigns the created timer to its parameter, not to
-	/// this field.
+	/// Set by StartTimer; stopped when the page unloads.
 	/// </summary>
-	readonly IDispatcherTimer timer;
+	IDispatcherTimer timer;
 	IScreenSecurity _screenSecurity;
 	
 	public PlayVodPageModel PageModel => (PlayVodPageModel)BindingContext;
@@ -45,7 +44,7 @@ public partial class PlayVodPage : ContentPage
 	/// </summary>
 	void StartTimer(IDispatcherTimer timer)
 	{
-		timer = Application.Current.Dispatcher.CreateTimer();
+		timer = this.timer = Application.Current.Dispatcher.CreateTimer();
         timer.Interval = TimeSpan.FromMilliseconds(1000);
 
         timer.Tick += (sender, e) =>
@@ -54,7 +53,7 @@ public partial class PlayVodPage : ContentPage
             {
 				//If the CurrentState is Playing, get the time from the player & SAVE it to a variable, so that we 
 				//don't have to get the time Position other 
-				originatedwatchtimeinseconds = (long)(Player.Position.TotalSeconds * 0.001);
+				originatedwatchtimeinseconds = (long)Player.Position.TotalSeconds;
 
 				//DEBIT Process Start - BY Tick(every 1000 milliseconds) & Part/Weightage for 30 Seconds
 				screensecurityiterationindex++;
@@ -178,6 +177,7 @@ public partial class PlayVodPage : ContentPage
 	{
 		// Disconnecting the handler releases the native player when the page unloads.
 		Player.Stop();
+		timer.Stop();
 		Player.Handler?.DisconnectHandler();
 	}
 

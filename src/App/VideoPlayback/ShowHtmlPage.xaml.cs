@@ -6,7 +6,7 @@ public partial class ShowHtmlPage : ContentPage
 {
     #region BIG DIRTY HACK - START
     /// <summary>
-    /// Only assigned by the first constructor; the second constructor leaves it null.
+    /// The first constructor is handed it; the second takes the plugin's default.
     /// </summary>
     IScreenSecurity _screenSecurity;
     public ShowHtmlPage(IScreenSecurity screenSecurity, WebPageViewModel vm)
@@ -24,13 +24,12 @@ public partial class ShowHtmlPage : ContentPage
         BindingContext = viewModel;
         // Initialize the components defined in the XAML file
         InitializeComponent();
+        _screenSecurity = ScreenSecurity.Default;
     }
 
     protected override void OnAppearing()
     {
         base.OnAppearing();
-        // Depends on the instance having been built with the constructor that takes
-        // IScreenSecurity.
         _screenSecurity.ActivateScreenSecurityProtection();
     }
 

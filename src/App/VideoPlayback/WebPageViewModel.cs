@@ -127,8 +127,7 @@ public partial class WebPageViewModel : ObservableObject
 
     /// <summary>
     /// Runs whenever PageRequest gets a new value. A null value skips all checks and statistics,
-    /// but SetSecure below still runs. Any exception is swallowed, so a failed lookup or save
-    /// leaves the page without a source and shows nothing.
+    /// but SetSecure below still runs. A failed lookup or save goes to the exception handler.
     /// </summary>
     async partial void OnPageRequestChanged(ShowPageRequest value)
     {
@@ -239,8 +238,9 @@ public partial class WebPageViewModel : ObservableObject
             // returns for expiry and the open balance skip it.
             await deviceService.SetSecure(string.Empty);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            exceptionHandler.Handle(ex);
         }
     }
 }
