@@ -133,6 +133,7 @@ public class ContainerTests
         var cipher = aes.AESEncryption("vault-password-1", "1234567890101112", false);
         Assert.NotEqual("vault-password-1", cipher);
         Assert.Equal("vault-password-1", aes.AESDecryption(cipher, "1234567890101112", false));
+        Assert.DoesNotContain('\uFFFD', aes.NewPassword());
 
         var secret = CryptoHelper.Encrypt("activation 12");
         Assert.NotEqual("activation 12", secret);

@@ -123,6 +123,22 @@ public class PlaybackTests
     }
 
     [Fact]
+    public async Task AFailedLoadGoesToTheExceptionHandler()
+    {
+        var app = TestApp.Start();
+        await app.Service<IStorageService>().SetItem(Keys.UserId, "five");
+        var (error, console) = (new StringWriter(), Console.Error);
+        Console.SetError(error);
+        try { await app.Publish(Video, Request()); }
+        finally { Console.SetError(console); }
+
+        Assert.Contains("FormatException", error.ToString());
+    }
+
+    [Fact]
+    public void AudioPageModelBuildsWithoutItsServices() => Assert.NotNull(new PlayAudioPageModel().PageDisappearingCommand);
+
+    [Fact]
     public async Task VodMessagePlaysTheApiLinkAndGetUrlGivesTheSame()
     {
         var app = await Start();

@@ -171,7 +171,8 @@ public static class MauiProgram
     {
       if (decisionHandler != null)
       {
-        decisionHandler.Invoke(WKNavigationActionPolicy.Allow, preferences);
+        // A tapped link opens in the browser only, not in the web view as well.
+        decisionHandler.Invoke(navigationAction.NavigationType == WKNavigationType.LinkActivated ? WKNavigationActionPolicy.Cancel : WKNavigationActionPolicy.Allow, preferences);
       }
 
       if (navigationAction.NavigationType == WKNavigationType.LinkActivated)

@@ -55,9 +55,9 @@ public partial class PlayAudioPageModel : ObservableObject
     public PlayAudioPageModel()
     {
         PageDisappearingCommand = new Command(OnPageDisappearing);
-        // Secure mode is requested as soon as the page model is created, and again once playback
-        // has been set up.
-        bitDeviceCoordinator.SetSecure("");
+        // Secure mode is requested once playback has been set up; here only if the coordinator is
+        // already there, which this constructor does not inject.
+        bitDeviceCoordinator?.SetSecure("");
     }
 
     /// <summary>
@@ -106,11 +106,10 @@ public partial class PlayAudioPageModel : ObservableObject
 
             AnalyticsDetails21!.WatchTimeInSecondsDetails = watchTimeInSeconds;
 
+            AnalyticsDetails21.EndDateTimeDetails = DateTime.Now;
+
             // The id returned by the save is put on the same object, so later saves carry it.
             int analytics1Id = await dataService.SaveAnalyticsDetails(AnalyticsDetails21);
-
-            // Set after the save call, so this end time is not part of the save just made.
-            AnalyticsDetails21.EndDateTimeDetails = DateTime.Now;
 
             AnalyticsDetails21._Id = analytics1Id;
 
@@ -345,6 +344,7 @@ public partial class PlayAudioPageModel : ObservableObject
         }
         catch (Exception ex)
         {
+            exceptionHandler.Handle(ex);
         }
     }
 

@@ -102,8 +102,8 @@ public partial class PlayVideoPageModel : ObservableObject
     }
 
     /// <summary>
-    /// Runs whenever PageRequest is set. A null request does nothing. Any exception is swallowed,
-    /// which can leave the product, content and records partly assigned.
+    /// Runs whenever PageRequest is set. A null request does nothing. Any exception goes to the
+    /// exception handler, and the product, content and records may be left partly assigned.
     /// </summary>
     async partial void OnPageRequestChanged(ShowPageRequest? value)
     {
@@ -230,8 +230,9 @@ public partial class PlayVideoPageModel : ObservableObject
             // The screen is secured only after the source is set and the short delay has passed.
             await bitDeviceCoordinator.SetSecure("");
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            exceptionHandler.Handle(ex);
         }
     }
     

@@ -77,7 +77,7 @@ namespace ObroZa.Client.Maui.Utils
 
       secureRandom.NextBytes(buffer);
 
-      result = System.Text.Encoding.UTF8.GetString(buffer, 0, buffer.Length);
+      result = Convert.ToBase64String(buffer, 0, buffer.Length);
 
       return result;
     }

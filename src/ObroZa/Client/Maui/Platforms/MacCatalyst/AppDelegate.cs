@@ -10,6 +10,9 @@ using UserNotifications;
 [Register("AppDelegate")]
 public class AppDelegate : MauiUIApplicationDelegate
 {
+	// Kept for the app's life: CoreGraphics holds its reconfiguration callback.
+	ScreenCaptureService screenCaptureService;
+
 	protected override MauiApp CreateMauiApp()
 	{
 		return MauiProgram.CreateMauiApp();
@@ -36,7 +39,7 @@ public class AppDelegate : MauiUIApplicationDelegate
 				}
 			});
 		}
-		ScreenCaptureService screenCaptureService = new ScreenCaptureService();
+		screenCaptureService = new ScreenCaptureService();
 		return base.FinishedLaunching(application, launchOptions);
 	}
 

@@ -75,7 +75,7 @@ public class ScreenCaptureService
             // A non-zero result is the id of the display this one mirrors; zero means it mirrors
             // none.
             uint screenMirroring = CGDisplayMirrorsDisplay(display);
-            if (screenMirroring != 0 || display == 2)
+            if (screenMirroring != 0)
             {
                 System.Console.WriteLine($"Display {display} is mirrored by screen: {screenMirroring}");
             }

@@ -9,10 +9,11 @@ namespace ObroZa.Client.Maui.Platforms.MacCatalyst.Services;
 public class AppUNUserNotificationCenterDelegate : UNUserNotificationCenterDelegate
 {
     /// <summary>
-    /// Taps on delivered notifications are accepted and ignored.
+    /// Taps on delivered notifications are accepted and ignored; the system is told they are handled.
     /// </summary>
     public override void DidReceiveNotificationResponse(UNUserNotificationCenter center, UNNotificationResponse response, Action completionHandler)
     {
+        completionHandler();
     }
 
     /// <summary>
