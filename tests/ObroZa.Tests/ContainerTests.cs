@@ -41,7 +41,7 @@ public class ContainerTests
     }
 
     [Fact]
-    public void WrongKeysOpenNothingAndReadNothing()
+    public void WrongKeysOpenNothingAndReadNothingAndAMissingVaultThrows()
     {
         var app = TestApp.Start();
         var path = RioFile.Write(TestApp.NewFolder());
@@ -57,6 +57,7 @@ public class ContainerTests
         container.Close();
         container.Open(path, "another key", true);
         Assert.False(container.Active);
+        Assert.ThrowsAny<Exception>(() => container.Open(path + ".missing", OpenKey, true));
     }
 
     [Fact]

@@ -167,6 +167,18 @@ public class DownloadTests : IDisposable
         Assert.Equal(Data, File.ReadAllBytes(package.FileName));
     }
 
+    [Fact]
+    public async Task OpeningADownloadedFileWithNoStoredTimeShowsTheError()
+    {
+        var app = TestApp.Start();
+        Preferences.Set(Keys.UserId, "5");
+
+        await app.Service<IDownloadService>().DownloadFile(Content("http://127.0.0.1/video.mp4", true), Product());
+        await app.Settle();
+
+        Assert.StartsWith(R("CommonError") + " | ", Assert.Single(app.Alerts));
+    }
+
     sealed class VirtualMac(IDeviceInfo d) : IDeviceInfo
     {
         public string Model => d.Model; public string Manufacturer => d.Manufacturer; public string Name => d.Name; public string VersionString => d.VersionString;

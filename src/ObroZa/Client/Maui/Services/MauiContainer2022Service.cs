@@ -343,7 +343,8 @@ namespace ObroZa.Client.Maui.Services
             }
             catch (Exception)
             {
-
+                Close();
+                throw;
             }
         }
 
@@ -473,7 +474,7 @@ namespace ObroZa.Client.Maui.Services
                     cbvault.VaultPassword = password;
                     if (cbvault.Active)
                     {
-                        Stream mstream = cbvault.OpenFileEx("s3.json", OpenModeOpenExisting, true, false, true, true, 0, password, 0, 0, 0);
+                        using Stream mstream = cbvault.OpenFileEx("s3.json", OpenModeOpenExisting, true, false, true, true, 0, password, 0, 0, 0);
                         output = System.Text.Json.JsonSerializer.Deserialize(mstream, typeof(s3jsonDto)) as s3jsonDto;
                         cbvault.CloseVault();
                     }
@@ -519,7 +520,7 @@ namespace ObroZa.Client.Maui.Services
                         point = cbvault.GetFileTagAsString("s4.xml", "s3Pointer");
                         key = cbvault.GetFileTagAsString("s4.xml", "0x300001");
                     }
-                    var s = cbvault.OpenFileEx("setting.json", OpenModeOpenExisting, true, false, true, true, 0, password, 0, 0, 0);
+                    using var s = cbvault.OpenFileEx("setting.json", OpenModeOpenExisting, true, false, true, true, 0, password, 0, 0, 0);
                     product = (RioProductDto)System.Text.Json.JsonSerializer.Deserialize(s, typeof(RioProductDto));
                     s3 = cbvault.OpenFileEx(point, OpenModeOpenExisting, true, false, true, true, 0, password, 0, 0, 0);
                 }

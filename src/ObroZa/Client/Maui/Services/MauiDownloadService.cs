@@ -102,7 +102,8 @@ namespace ObroZa.Client.Maui.Services
             }
             catch (Exception ex)
             {
-
+                async void ShowExceptionAlert() => await Application.Current.MainPage.DisplayAlert(Resources.Strings.AppStringResources.CommonError, ex.Message, Resources.Strings.AppStringResources.OkButton);
+                await MainThread.InvokeOnMainThreadAsync(ShowExceptionAlert);
             }
         }
 
@@ -335,7 +336,7 @@ namespace ObroZa.Client.Maui.Services
                 var handler = GetDownloadHandler(contentDto);
                 // The IsPaused flag decides the action. A second call on paused content removes
                 // its handler instead of pausing again.
-                if (!contentDto.IsPaused)
+                if (!contentDto.IsPaused && handler is not null)
                 {
                     handler.GetDownloadService.Pause();
                     await handler.GetDownloadService.CancelTaskAsync();
@@ -500,8 +501,8 @@ namespace ObroZa.Client.Maui.Services
 
             var availableForDate = SelectedProduct.ValidTo;
             // The stored time is parsed with DateTimeOffset.Parse, so a missing or malformed value
-            // throws. The exception passes up to the catch in DownloadFile, which swallows it, and
-            // the file is not opened.
+            // throws. The exception passes up to the catch in DownloadFile, which shows its message,
+            // and the file is not opened.
             if (availableForDate < DateTimeOffset.Parse(await StorageService.GetItem(AppConstants.STORAGE_KEY_NTP_TIME)))
             {
                 await MainThread.InvokeOnMainThreadAsync(ShowExpiryAlert);

@@ -62,7 +62,7 @@ public class MauiFilePlayerService : IFilePlayerService
         this.container = containerService;
         container.Open(filePath, LocalVaultModuleBase.OpenKey, false);
         var fileName = containerService.filename;
-        var fileStream = containerService.OpenFileEx(fileName, LocalVaultModuleBase.FileKey);
+        using var fileStream = containerService.OpenFileEx(fileName, LocalVaultModuleBase.FileKey);
         var memoryStream = new MemoryStream();
         fileStream.CopyTo(memoryStream);
         // The whole file is held in memory and returned as base64 after the prefix.
