@@ -15,7 +15,7 @@ public class StartTests
         var app = TestApp.Start();
         await app.Settle();
 
-        Assert.IsType<MainPage2>(app.Top);
+        Assert.IsType<MainPage>(app.Top);
         Assert.Single(app.Navigation.Navigation.NavigationStack);
         Assert.True(Guid.TryParse(AppConstants.DeviceKey, out _));
         Assert.Equal(Path.Combine(FileSystem.AppDataDirectory, "Downloads"), AppConstants.DownloadsFolder);

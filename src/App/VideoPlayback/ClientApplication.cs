@@ -24,7 +24,7 @@ public partial class ClientApplication : Application
 
     private readonly IWindowEventsService _windowEventsService;
 
-    public ClientApplication(MainPage2 mainPage, IBitDeviceCoordinator bitDeviceCoordinator, IDbContextFactory<ClientAppDbContext> dbContextFactory, IWindowEventsService windowEventsService)
+    public ClientApplication(MainPage mainPage, IBitDeviceCoordinator bitDeviceCoordinator, IDbContextFactory<ClientAppDbContext> dbContextFactory, IWindowEventsService windowEventsService)
     {
         _dbContextFactory = dbContextFactory;
         _bitDeviceCoordinator = bitDeviceCoordinator;

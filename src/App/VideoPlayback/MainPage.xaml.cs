@@ -11,14 +11,14 @@ using ObroZa.Shared.Services.Contracts;
 
 namespace App.VideoPlayback
 {
-    public partial class MainPage2 : ContentPage
+    public partial class MainPage : ContentPage
     {
         private readonly IStorageService _storageService;
         private readonly IExceptionHandler _exceptionHandler;
         private readonly IBitDeviceCoordinator _deviceCoordinator;
         private IScreenSecurity _screenSecurity;
 
-        public MainPage2(IExceptionHandler exceptionHandler, IBitDeviceCoordinator deviceCoordinator, IPubSubService pubSubService, IStorageService storageService, IScreenSecurity screenSecurity, IServiceProvider serviceProvider)
+        public MainPage(IExceptionHandler exceptionHandler, IBitDeviceCoordinator deviceCoordinator, IPubSubService pubSubService, IStorageService storageService, IScreenSecurity screenSecurity, IServiceProvider serviceProvider)
         {
             _exceptionHandler = exceptionHandler;
             _deviceCoordinator = deviceCoordinator;

@@ -22,7 +22,7 @@ public static class ClientMauiServiceCollectionExtensions
     /// </summary>
     public static IServiceCollection AddClientMauiServices(this IServiceCollection services)
     {
-        services.AddTransient<MainPage2>();
+        services.AddTransient<MainPage>();
         services.AddTransient<PlayVideoPage>();
         services.AddTransient<PlayAudioPage>();
         services.AddTransient<PlayVodPage>();
