@@ -29,52 +29,52 @@ namespace App.VideoPlayback
 
             AppConstants.Platform = StringTable.Lookup(25315);
 
-            pubSubService.Subscribe(StringTable.Lookup(25318), async (ron) =>
+            pubSubService.Subscribe(StringTable.Lookup(25318), async (payload) =>
             {
                 // Each handler casts the message payload directly, so a payload of another type
                 // throws InvalidCastException inside the handler.
-                var pageRequest = (ShowPageRequest)ron;
+                var pageRequest = (ShowPageRequest)payload;
                 var page = serviceProvider.GetRequiredService<PlayVideoPage>();
                 page.ViewModel.PageRequest = pageRequest;
                 await Navigation.PushAsync(page);
             });
 
-            pubSubService.Subscribe(StringTable.Lookup(25137), async (ron) =>
+            pubSubService.Subscribe(StringTable.Lookup(25137), async (payload) =>
             {
-                var examDetails = (ActiveExamDetailsDto)ron;
+                var examDetails = (ActiveExamDetailsDto)payload;
                 var activeExamPage = serviceProvider.GetRequiredService<McqWebPage>();
                 activeExamPage.ViewModel.ExamDetails = examDetails;
                 await Navigation.PushAsync(activeExamPage);
             });
 
-            pubSubService.Subscribe(StringTable.Lookup(25410), async (ron) =>
+            pubSubService.Subscribe(StringTable.Lookup(25410), async (payload) =>
             {
-                var pageRequest = (ShowPageRequest)ron;
+                var pageRequest = (ShowPageRequest)payload;
                 var page = serviceProvider.GetRequiredService<PlayAudioPage>();
                 page.ViewModel.PageRequest = pageRequest;
                 await Navigation.PushAsync(page);
             });
 
-            pubSubService.Subscribe(StringTable.Lookup(25286), async (ron) =>
+            pubSubService.Subscribe(StringTable.Lookup(25286), async (payload) =>
             {
-                var pageRequest = (ShowPageRequest)ron;
+                var pageRequest = (ShowPageRequest)payload;
                 var page = serviceProvider.GetRequiredService<ShowHtmlPage>();
                 page.ViewModel.PageRequest = pageRequest;
                 await Navigation.PushAsync(page);
             });
 
-            pubSubService.Subscribe(StringTable.Lookup(25108), async (ron) =>
+            pubSubService.Subscribe(StringTable.Lookup(25108), async (payload) =>
             {
-                var pageRequest = (ShowPageRequest)ron;
+                var pageRequest = (ShowPageRequest)payload;
                 // This page is built with new and given the request and storage service directly,
                 // unlike the pages resolved from serviceProvider.
                 var page = new ZoomMeetingPage(pageRequest, storageService);
                 await Navigation.PushAsync(page);
             });
 
-            pubSubService.Subscribe(StringTable.Lookup(25100), async (ron) =>
+            pubSubService.Subscribe(StringTable.Lookup(25100), async (payload) =>
             {
-                var pageRequest = (ShowPageRequest)ron;
+                var pageRequest = (ShowPageRequest)payload;
                 var page = serviceProvider.GetRequiredService<PlayVodPage>();
                 page.PageModel.PageRequest = pageRequest;
                 // ShowVoD runs before the page is pushed; when it returns a null or empty url, the
@@ -84,9 +84,9 @@ namespace App.VideoPlayback
                     await Navigation.PushAsync(page);
             });
 
-            pubSubService.Subscribe(StringTable.Lookup(25335), async (ron) =>
+            pubSubService.Subscribe(StringTable.Lookup(25335), async (payload) =>
             {
-                var meetingRequest = (ZoomMeetingRequest)ron;
+                var meetingRequest = (ZoomMeetingRequest)payload;
                 var zoomPageModel = serviceProvider.GetRequiredService<ZoomPageModel>();
                 zoomPageModel.MeetingRequest = meetingRequest;
 
@@ -97,7 +97,7 @@ namespace App.VideoPlayback
             });
 
             // A true payload turns capture protection on; false turns it off.
-            pubSubService.Subscribe(StringTable.Lookup(25095), async (ron) => await ActivateScreenSecurity((bool)ron));
+            pubSubService.Subscribe(StringTable.Lookup(25095), async (payload) => await ActivateScreenSecurity((bool)payload));
         }
 
         /// <summary>
@@ -112,7 +112,7 @@ namespace App.VideoPlayback
                 // Passes true only when the system's requested theme is Dark; any other value
                 // applies the light theme.
                 await _deviceCoordinator.ApplyTheme(AppInfo.Current.RequestedTheme == AppTheme.Dark);
-                await SystemAccessVerifierUpdater();
+                await AdviseUpdate();
             }
             catch (Exception ex)
             {
@@ -124,7 +124,7 @@ namespace App.VideoPlayback
         /// Offers an update at most once per installed version, and only when the store reports a
         /// newer version than the one running.
         /// </summary>
-        private async Task SystemAccessVerifierUpdater()
+        private async Task AdviseUpdate()
         {
             // Waits three seconds before the store lookup, so the check does not run immediately.
             await Task.Delay(TimeSpan.FromSeconds(3));
@@ -149,7 +149,7 @@ namespace App.VideoPlayback
 
         private async Task ActivateScreenSecurity(bool activate)
         {
-            if (activate is true)
+            if (activate)
                 _screenSecurity.ActivateScreenSecurityProtection();
             else
                 _screenSecurity.DeactivateScreenSecurityProtection();
