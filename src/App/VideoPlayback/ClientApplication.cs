@@ -49,9 +49,8 @@ public partial class ClientApplication : Application
 
         MainPage = new NavigationPage(mainPage);
 
-        var deviceIdTask = _bitDeviceCoordinator.GetDeviceId();
         // Blocks until the device id is known, so DeviceKey is set before the constructor returns.
-        AppConstants.DeviceKey = deviceIdTask.GetAwaiter().GetResult();
+        AppConstants.DeviceKey = _bitDeviceCoordinator.GetDeviceId().GetAwaiter().GetResult();
 
         AppConstants.DownloadsFolder = Path.Combine(FileSystem.AppDataDirectory, "Downloads");
         _windowEventsService = windowEventsService;
@@ -78,8 +77,7 @@ public partial class ClientApplication : Application
             // properties with matching names carry over.
             await dbContext.DownloadPackages.ForEachAsync(delegate (DownloadPackageDto result)
             {
-                var t = JsonConvert.SerializeObject(result);
-                Downloader.DownloadPackage? downloadPackage = JsonConvert.DeserializeObject(t, typeof(Downloader.DownloadPackage)) as Downloader.DownloadPackage;
+                var downloadPackage = JsonConvert.DeserializeObject<Downloader.DownloadPackage>(JsonConvert.SerializeObject(result));
                 Holder.PackageList.Add(downloadPackage!);
             });
             base.OnStart();
@@ -98,15 +96,14 @@ public partial class ClientApplication : Application
         {
             _windowEventsService.Windowclosing();
 
-            var tmp = new List<DownloadPackageDto>();
+            var unfinishedDtos = new List<DownloadPackageDto>();
 
             // Keeps only packages whose progress is strictly between 0 and 100; unstarted and
             // finished ones are not stored.
-            var sl = Holder.PackageList.Where(p => (int)p.SaveProgress > 0 && (int)p.SaveProgress < 100).ToList();
-            sl.ForEach(async p => {
-                var t = JsonConvert.SerializeObject(p);
-                DownloadPackageDto? dto = JsonConvert.DeserializeObject(t, typeof(DownloadPackageDto)) as DownloadPackageDto;
-                tmp.Add(dto!);
+            var unfinished = Holder.PackageList.Where(p => (int)p.SaveProgress > 0 && (int)p.SaveProgress < 100).ToList();
+            unfinished.ForEach(async p => {
+                var dto = JsonConvert.DeserializeObject<DownloadPackageDto>(JsonConvert.SerializeObject(p));
+                unfinishedDtos.Add(dto!);
             });
 
             await using var dbContext = await _dbContextFactory!.CreateDbContextAsync();
@@ -114,7 +111,7 @@ public partial class ClientApplication : Application
             // unfinished set remains.
             await dbContext.DownloadPackages.ExecuteDeleteAsync();
             await dbContext.SaveChangesAsync();
-            await dbContext.AddRangeAsync(tmp);
+            await dbContext.AddRangeAsync(unfinishedDtos);
             await dbContext.SaveChangesAsync();
         }
         catch (Exception)

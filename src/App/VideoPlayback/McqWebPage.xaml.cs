@@ -27,9 +27,7 @@ public partial class McqWebPage : ContentPage
 			var state = e?.Url?.Contains("webpageMcqSignalrQuestionAfter");
             if (!state.Value) return;
 
-            var webView = webviewMcqWebPage;
-            webView.Source = await ViewModel.ShowReport();
-            webView = null;
+            webviewMcqWebPage.Source = await ViewModel.ShowReport();
         }
 		catch (Exception)
 		{

@@ -179,7 +179,6 @@ public partial class WebPageViewModel : ObservableObject
 
 
 
-                string deviceTyp = DeviceInfo.Platform.ToString();
 
 
 
@@ -205,7 +204,7 @@ public partial class WebPageViewModel : ObservableObject
 
 
                 analyticsLog.DeviceName = DeviceInfo.Name;
-                analyticsLog.DeviceType = deviceTyp;
+                analyticsLog.DeviceType = DeviceInfo.Platform.ToString();
                 analyticsLog.DeviceIdeom = DeviceInfo.Idiom.ToString();
                 analyticsLog.PublicIpAddress = StringTable.Lookup(29350);
                 AnalyticsLog = analyticsLog;

@@ -15,10 +15,10 @@ public partial class ZoomMeetingPage : ContentPage
     public ZoomMeetingPage(ShowPageRequest? pageRequest, IStorageService storageService)
     {
         string? decryptionKey;
+        string? zoomMeetingPassword;
+        string? zoomMeetingID;
         string? encZoomMeetingPassword;
         string? encZoomMeetingID;
-        string? encZoomMeetingPasswordFinal2;
-        string? encZoomMeetingIDFinal2;
 
         // Initialize the components defined in the XAML file
         InitializeComponent();
@@ -27,15 +27,15 @@ public partial class ZoomMeetingPage : ContentPage
         {
             BCCrypt bCrypt = new BCCrypt();
             decryptionKey = "<meeting-decryption-key>";
-            encZoomMeetingID = bCrypt.AESDecryption(pageRequest.ProductRetrive.EncZoomMeetingID, decryptionKey, false);
-            encZoomMeetingIDFinal2 = CryptoHelper.Encrypt(encZoomMeetingID);
+            zoomMeetingID = bCrypt.AESDecryption(pageRequest.ProductRetrive.EncZoomMeetingID, decryptionKey, false);
+            encZoomMeetingID = CryptoHelper.Encrypt(zoomMeetingID);
 
             ZoomMeetingRequest zoomMeetingRequest = new ZoomMeetingRequest();
-            zoomMeetingRequest.MeetingNumber = System.Web.HttpUtility.UrlEncode(encZoomMeetingIDFinal2);
+            zoomMeetingRequest.MeetingNumber = System.Web.HttpUtility.UrlEncode(encZoomMeetingID);
 
-            encZoomMeetingPassword = bCrypt.AESDecryption(pageRequest.ProductRetrive.EncZoomMeetingPassword, decryptionKey, false);
-            encZoomMeetingPasswordFinal2 = CryptoHelper.Encrypt(encZoomMeetingPassword);
-            zoomMeetingRequest.MeetingPassword = System.Web.HttpUtility.UrlEncode(encZoomMeetingPasswordFinal2);
+            zoomMeetingPassword = bCrypt.AESDecryption(pageRequest.ProductRetrive.EncZoomMeetingPassword, decryptionKey, false);
+            encZoomMeetingPassword = CryptoHelper.Encrypt(zoomMeetingPassword);
+            zoomMeetingRequest.MeetingPassword = System.Web.HttpUtility.UrlEncode(encZoomMeetingPassword);
 
             // Blocks on the storage reads because a constructor cannot await them.
             zoomMeetingRequest.MeetingName = System.Web.HttpUtility.UrlEncode(storageService.GetItem("USER_LOGGEDIN_NAME").GetAwaiter().GetResult());
