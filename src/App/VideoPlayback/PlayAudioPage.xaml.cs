@@ -7,7 +7,7 @@ namespace App.VideoPlayback;
 public partial class PlayAudioPage : ContentPage
 {
 	private int _playbackCounter;
-	private long _watchTimeInSecondsRefresh;
+	private long _positionInSeconds;
 	private IDispatcherTimer _clock;
 
 	private readonly IRelayCommand _pauseCommand;
@@ -18,20 +18,20 @@ public partial class PlayAudioPage : ContentPage
 	{
 		BindingContext = viewModel;
 		InitializeComponent();
-		BuildAndStartClock(_clock);
+		BuildAndStartClock();
 	}
 
 	public PlayVideoPageModel ViewModel => (PlayVideoPageModel)BindingContext;
 
-	private void BuildAndStartClock(IDispatcherTimer dispatcherTimer)
+	private void BuildAndStartClock()
 	{
-		dispatcherTimer = _clock = Application.Current.Dispatcher.CreateTimer();
-		dispatcherTimer.Interval = TimeSpan.FromMilliseconds(1000);
-		dispatcherTimer.Tick += new EventHandler((object? sender, EventArgs e) => {
+		_clock = Application.Current.Dispatcher.CreateTimer();
+		_clock.Interval = TimeSpan.FromMilliseconds(1000);
+		_clock.Tick += (sender, e) => {
 
 			if (mediaPlayerPlayAudio.CurrentState == CommunityToolkit.Maui.Core.Primitives.MediaElementState.Playing)
 			{
-				_watchTimeInSecondsRefresh = (long)(mediaPlayerPlayAudio.Position.TotalSeconds);
+				_positionInSeconds = (long)mediaPlayerPlayAudio.Position.TotalSeconds;
 				_playbackCounter++;
 
 				// Every 30 playing ticks, about 30 seconds of playback, the three debit counters
@@ -51,13 +51,13 @@ public partial class PlayAudioPage : ContentPage
 					}
 					else
 					{
-						var watchTimeInSecondsRefresh = Convert.ToInt32(30 * mediaPlayerPlayAudio.Speed);
+						var debitSeconds = Convert.ToInt32(30 * mediaPlayerPlayAudio.Speed);
 
-						ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitFromAnalyticsDetails += watchTimeInSecondsRefresh;
+						ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitFromAnalyticsDetails += debitSeconds;
 
-						ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForAnalyticsLog += watchTimeInSecondsRefresh;
+						ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForAnalyticsLog += debitSeconds;
 
-						ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForProduct += watchTimeInSecondsRefresh;
+						ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForProduct += debitSeconds;
 					}
 
 					// The product limit applies only when the product has credit hours set; then a
@@ -74,7 +74,7 @@ public partial class PlayAudioPage : ContentPage
 						{
 							mediaPlayerPlayAudio.Stop();
 							mediaPlayerPlayAudio.Source = "";
-							dispatcherTimer.Stop();
+							_clock.Stop();
 							Navigation.RemovePage(this);
 						});
 
@@ -90,7 +90,7 @@ public partial class PlayAudioPage : ContentPage
 						{
 							mediaPlayerPlayAudio.Stop();
 							Navigation.RemovePage(this);
-							dispatcherTimer.Stop();
+							_clock.Stop();
 						});
 
 						return;
@@ -104,9 +104,9 @@ public partial class PlayAudioPage : ContentPage
 					ViewModel.SaveAnalyticsDetailsAfter360SecondsInterval(ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitFromAnalyticsDetails);
 				}
 			}
-		});
+		};
 
-		dispatcherTimer.Start();
+		_clock.Start();
 	}
 
 	protected override bool OnBackButtonPressed()

@@ -21,9 +21,9 @@ namespace App.VideoPlayback
     {
         private IDispatcherTimer dispatchTimer;
 
-        int counter = 0;
+        int playbackCounter = 0;
 
-        long secondsCounterTotal = 0;
+        long positionInSeconds = 0;
 
         private IScreenSecurity screenSecurity;
 
@@ -33,7 +33,7 @@ namespace App.VideoPlayback
         {
             this.InitializeComponent();
 
-            StartTimer(dispatchTimer);
+            StartTimer();
 
             this.screenSecurity = screenSecurity;
 
@@ -55,23 +55,23 @@ namespace App.VideoPlayback
         public PlayVideoPageModel ViewModel => (PlayVideoPageModel)BindingContext;
 
 
-        private void StartTimer(IDispatcherTimer ron)
+        private void StartTimer()
         {
-            ron = dispatchTimer = Microsoft.Maui.Controls.Application.Current.Dispatcher.CreateTimer();
-            ron.Interval = TimeSpan.FromMilliseconds(1000);
-            ron.Tick += (sender, eu) =>
+            dispatchTimer = Microsoft.Maui.Controls.Application.Current.Dispatcher.CreateTimer();
+            dispatchTimer.Interval = TimeSpan.FromMilliseconds(1000);
+            dispatchTimer.Tick += (sender, e) =>
             {
                 // Ticks fire once a second, but only ticks seen while the player is Playing
                 // advance the counter, so paused or buffering time is never debited.
                 if (videoPlayer.CurrentState == MediaElementState.Playing)
                 {
                     // Rounding down
-                    secondsCounterTotal = (long)videoPlayer.Position.TotalSeconds;
-                    counter++;
+                    positionInSeconds = (long)videoPlayer.Position.TotalSeconds;
+                    playbackCounter++;
 
                     // Debits are taken in 30-tick blocks, so up to 29 playing seconds before
                     // leaving the page are never charged.
-                    if (counter % 30 == 0)
+                    if (playbackCounter % 30 == 0)
                     {
                         // A Debit1X product is debited a flat 30 seconds whatever the playback
                         // speed.
@@ -85,11 +85,11 @@ namespace App.VideoPlayback
                         {
                             // Scaled by speed, with midpoint rounding to even: 1.5x gives 45,
                             // 1.25x gives 37.5 and so 38, 0.75x gives 22.5 and so 22.
-                            int validationSeconds = Convert.ToInt32(30 * videoPlayer.Speed);
+                            int debitSeconds = Convert.ToInt32(30 * videoPlayer.Speed);
 
-                            ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitFromAnalyticsDetails += validationSeconds;
-                            ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForAnalyticsLog += validationSeconds;
-                            ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForProduct += validationSeconds;
+                            ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitFromAnalyticsDetails += debitSeconds;
+                            ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForAnalyticsLog += debitSeconds;
+                            ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForProduct += debitSeconds;
                         }
                         // The product limit applies only when the product has credit hours. It is
                         // checked before the account total, so when both are used up the viewer
@@ -105,7 +105,7 @@ namespace App.VideoPlayback
                             {
                                 videoPlayer.Stop();
 
-                                ron.Stop();
+                                dispatchTimer.Stop();
                                 videoPlayer.Source = "";
                                 Navigation.RemovePage(this);
                             });
@@ -119,7 +119,7 @@ namespace App.VideoPlayback
                             {
                                 videoPlayer.Stop();
 
-                                ron.Stop();
+                                dispatchTimer.Stop();
                                 Navigation.RemovePage(this);
                             });
                             return;
@@ -128,13 +128,13 @@ namespace App.VideoPlayback
 
                     // 360 is a multiple of 30, so on a save tick the 30-second debit above has
                     // already been added to the value being saved.
-                    if (counter % 360 == 0)
+                    if (playbackCounter % 360 == 0)
                     {
                         ViewModel.SaveAnalyticsDetailsAfter360SecondsInterval(ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitFromAnalyticsDetails);
                     }
                 }
             };
-            ron.Start();
+            dispatchTimer.Start();
         }
 
         private void Video_Unloaded(object sender, EventArgs e)

@@ -12,8 +12,8 @@ public partial class PlayVodPage : ContentPage
 	/// Counts playing seconds; every 30th tick debits watch time and every 360th tick saves
 	/// analytics details.
 	/// </summary>
-	int screensecurityiterationindex = 0;
-	long originatedwatchtimeinseconds = 0;
+	int playbackCounter = 0;
+	long positionInSeconds = 0;
 
 	/// <summary>
 	/// Set by StartTimer; stopped when the page unloads.
@@ -35,16 +35,16 @@ public partial class PlayVodPage : ContentPage
 
 		// The timer starts once, from the constructor, so reopening this page instance does not
 		// restart it.
-		StartTimer(timer);
+		StartTimer();
 	}
 
 	/// <summary>
 	/// Ticks every second on the app dispatcher, but only counts a tick while the player reports
 	/// Playing, so paused or buffering time is never charged.
 	/// </summary>
-	void StartTimer(IDispatcherTimer timer)
+	void StartTimer()
 	{
-		timer = this.timer = Application.Current.Dispatcher.CreateTimer();
+		timer = Application.Current.Dispatcher.CreateTimer();
         timer.Interval = TimeSpan.FromMilliseconds(1000);
 
         timer.Tick += (sender, e) =>
@@ -53,46 +53,39 @@ public partial class PlayVodPage : ContentPage
             {
 				//If the CurrentState is Playing, get the time from the player & SAVE it to a variable, so that we 
 				//don't have to get the time Position other 
-				originatedwatchtimeinseconds = (long)Player.Position.TotalSeconds;
+				positionInSeconds = (long)Player.Position.TotalSeconds;
 
-				//DEBIT Process Start - BY Tick(every 1000 milliseconds) & Part/Weightage for 30 Seconds
-				screensecurityiterationindex++;
+				playbackCounter++;
 				
 				// Runs once per 30 counted seconds; the counter never resets, so the 360-second
 				// save below lines up with every twelfth debit.
-				if(screensecurityiterationindex % 30 == 0)
+				if(playbackCounter % 30 == 0)
 				{
-					//C-SCREEN-ANALYTICS-LOG() | C-SCREEN-ANALYTICS-DETAILS()
 					if(PageModel.ContentValidationTrackingModel.EWatchTimeType == ObroZa.Shared.Enums.Security.EWatchTimeType.Debit1X)
 					{
-						//PROCESS START #1 - AnalyticsLog & AnalyticsDetails
 						PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForAnalyticsLog += 30;
 						// The analytics details total keeps growing across appearances; only the
 						// analytics log total is zeroed when the page disappears.
 						PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitFromAnalyticsDetails += 30;
 						PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForProduct += 30;
-						//PROCESS END
 					}					
 					else
 					{
 						// Charges by playback speed and rounds to whole seconds: at speed 1.5 the
 						// debit is 45, at 0.5 it is 15.
-						var weightageTime = Convert.ToInt32(30.0 * Player.Speed);
+						var debitSeconds = Convert.ToInt32(30.0 * Player.Speed);
 
-						//PROCESS START #2 - AnalyticsLog & AnalyticsDetails
 						//DEBIT o AnalyticsLog
-						PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForAnalyticsLog += weightageTime;
+						PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForAnalyticsLog += debitSeconds;
 						//DEBIT o AnalyticsDetails
-						PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitFromAnalyticsDetails += weightageTime;
-						//PROCESS END
+						PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitFromAnalyticsDetails += debitSeconds;
 
 
 						//Part/Weightage for 30 Seconds & FINAL Debit
-						PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForProduct = PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForProduct + weightageTime;
+						PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForProduct = PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForProduct + debitSeconds;
 					}
 					
 
-					//EXIT Process
 
 					if (PageModel.ContentValidationTrackingModel.WatchTimeInHoursCreditForProduct > 0 && PageModel.ContentValidationTrackingModel.WatchTimeInSecondsBalanceForProduct <= 0)
 					{
@@ -132,10 +125,9 @@ public partial class PlayVodPage : ContentPage
 						return;
 					}
 				}
-				//DEBIT Process End
 
 
-				if(screensecurityiterationindex % 360 == 0)
+				if(playbackCounter % 360 == 0)
 				{
 					// Runs the save off the UI thread; the tick does not wait for it to finish.
 					Task.Run(async () =>
