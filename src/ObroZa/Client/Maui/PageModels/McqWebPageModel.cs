@@ -11,10 +11,10 @@ namespace ObroZa.Client.Maui.PageModels
 {
     public partial class McqWebPageModel : ObservableObject
     {
-        public int examattemptId { get; set; }
+        public int ExamAttemptId { get; set; }
         private readonly BCCrypt _objenc = new BCCrypt();
         [AutoInject] private readonly IAuthTokenProvider _authTokenProvider;
-        [AutoInject] public readonly IStorageService _settingsService;
+        [AutoInject] public readonly IStorageService _storageService;
 
         [ObservableProperty]
         private string reportText;
@@ -63,17 +63,16 @@ namespace ObroZa.Client.Maui.PageModels
             {
                 // The current attempt is the lowest Id whose EStatus is neither 7 nor 8; with no
                 // such attempt it stays 0, and no address is built.
-                examattemptId = examDetails.examAttemptList.ExamAttempts.Where(x => x.EStatus != 8 && x.EStatus != 7).Any() ? examDetails.examAttemptList.ExamAttempts.Where(x => x.EStatus != 8 && x.EStatus != 7).Min(x => x.Id) : 0;
+                ExamAttemptId = examDetails.examAttemptList.ExamAttempts.Where(x => x.EStatus != 8 && x.EStatus != 7).Any() ? examDetails.examAttemptList.ExamAttempts.Where(x => x.EStatus != 8 && x.EStatus != 7).Min(x => x.Id) : 0;
 
-                if (examattemptId != 0)
+                if (ExamAttemptId != 0)
                 {
-                    var abArr = await _authTokenProvider.GetAccessTokenAsync();
+                    var accessToken = await _authTokenProvider.GetAccessTokenAsync();
 
-                    var semail = abArr;
-                    var prodId = await _settingsService.GetItem("productId");
+                    var productId = await _storageService.GetItem("productId");
                     // Convert.ToInt32 throws on a non-numeric stored product id, and the alert
                     // below shows that message.
-                    string objEncrStr = System.Convert.ToInt32(prodId).ToString();
+                    string testId = System.Convert.ToInt32(productId).ToString();
 
                     var row = System.Convert.ToInt32(examDetails.ActiveContent.Id);
                     var tbl = examDetails.ActiveProduct.Id;
@@ -83,7 +82,7 @@ namespace ObroZa.Client.Maui.PageModels
                     var qString = string.Format(
                         "{0}{1}&Row={2}&sname={3}&email={3}&tbl={4}&attemptId={5}",
                         "Testimonial/TestBPAttempt.aspx?test=",
-                        objEncrStr, row, semail, tbl, examattemptId);
+                        testId, row, accessToken, tbl, ExamAttemptId);
                     ReportText = qString;
                 }
             }
@@ -102,16 +101,16 @@ namespace ObroZa.Client.Maui.PageModels
             // sends the token as sname and email, and errors reach the caller.
             var reportAttemptId = examDetails.examAttemptList.ExamAttempts.Where(x => x.EStatus == 1 || x.EStatus == 8).Any() ? examDetails.examAttemptList.ExamAttempts.Where(x => x.EStatus == 1 || x.EStatus == 8).Max(x => x.Id) : 0;
 
-            var abArr = await _authTokenProvider.GetAccessTokenAsync();
+            var accessToken = await _authTokenProvider.GetAccessTokenAsync();
 
-            var semail = abArr.ToString();
-            var prodId = await _settingsService.GetItem("productId");
-            string objEncrStr = System.Convert.ToInt32(prodId).ToString();
+            var semail = accessToken.ToString();
+            var productId = await _storageService.GetItem("productId");
+            string testId = System.Convert.ToInt32(productId).ToString();
 
             var qString = string.Format(
                 "{0}{1}&sname={2}&email={2}&attemptId={3}",
                 "Testimonial/TestBPAttempt.aspx?test=",
-                objEncrStr, semail, reportAttemptId);
+                testId, semail, reportAttemptId);
             return qString;
         }
     }

@@ -29,7 +29,7 @@ public partial class PlayAudioPageModel : ObservableObject
 
     #endregion Content Validation Tracking
 
-    #region Analytics3
+    #region Analytics
 
     public ObroZa.Shared.Dtos.Analytics21? Analytics21 { get; set; }
 
@@ -73,8 +73,6 @@ public partial class PlayAudioPageModel : ObservableObject
         }
     }
 
-    #region 3 OS
-
     [RelayCommand]
     public async Task Back()
     {
@@ -109,9 +107,7 @@ public partial class PlayAudioPageModel : ObservableObject
             AnalyticsDetails21.EndDateTimeDetails = DateTime.Now;
 
             // The id returned by the save is put on the same object, so later saves carry it.
-            int analytics1Id = await dataService.SaveAnalyticsDetails(AnalyticsDetails21);
-
-            AnalyticsDetails21._Id = analytics1Id;
+            AnalyticsDetails21._Id = await dataService.SaveAnalyticsDetails(AnalyticsDetails21);
 
             #endregion Save analytics details to the database
         }
@@ -119,8 +115,6 @@ public partial class PlayAudioPageModel : ObservableObject
         {
         }
     }
-
-    #endregion 3 OS
 
     #region Navigation
 
@@ -184,13 +178,9 @@ public partial class PlayAudioPageModel : ObservableObject
 
             #region Load product and content into asynchronous or synchronous properties
 
-            int contentId;
+            int contentId = Convert.ToInt32(CurrentContent.Id);
 
-            int productId;
-
-            contentId = Convert.ToInt32(CurrentContent.Id);
-
-            productId = Convert.ToInt32(CurrentProduct.ProductId);
+            int productId = Convert.ToInt32(CurrentProduct.ProductId);
 
 
 
@@ -206,12 +196,6 @@ public partial class PlayAudioPageModel : ObservableObject
             }
 
 
-            // Same values as the earlier assignment. The record lookup below uses the same keys as
-            // the Analytics21 lookup.
-            contentId = Convert.ToInt32(CurrentContent.Id);
-
-            productId = Convert.ToInt32(CurrentProduct.ProductId);
-
 
             AnalyticsDetails21 = await dataService.GetAnalyticsDetailsById(contentId, productId,
                 Convert.ToInt32(await storageService.GetItem(Keys.UserId)),
@@ -223,7 +207,7 @@ public partial class PlayAudioPageModel : ObservableObject
             {
                 #region Save AnalyticsDetails
 
-                var newAnalyticsDetails = new AnalyticsDetails21
+                AnalyticsDetails21 = new AnalyticsDetails21
                 {
                     SyncId = Guid.Empty,
                     ActivationId = CurrentProduct.Id,
@@ -238,8 +222,6 @@ public partial class PlayAudioPageModel : ObservableObject
                     StartDateTimeDetails = DateTime.Now
                 };
 
-                AnalyticsDetails21 = newAnalyticsDetails;
-
                 #endregion Save AnalyticsDetails
             }
 
@@ -251,7 +233,7 @@ public partial class PlayAudioPageModel : ObservableObject
 
             // Only two idioms are recorded. Anything that is not a laptop is logged as
             // "Smartphone".
-            var deviceIdeom = isRunningOnLaptop ? "Laptop" : "Smartphone";
+            var deviceIdiom = isRunningOnLaptop ? "Laptop" : "Smartphone";
 
             AnalyticsLog21 = new AnalyticsLog21
             {
@@ -265,7 +247,7 @@ public partial class PlayAudioPageModel : ObservableObject
                 UserId = Convert.ToInt32(await storageService.GetItem(Keys.UserId)),
 
                 DeviceName = DeviceInfo.Name,
-                DeviceIdeom = deviceIdeom,
+                DeviceIdeom = deviceIdiom,
                 DeviceType = deviceType,
                 PublicIpAddress = "0.0.0.0",
                 Sync = false,
@@ -276,7 +258,7 @@ public partial class PlayAudioPageModel : ObservableObject
             #endregion Analytics Log
 
             // Total watch time already debited across the activation, not only for this content.
-            long totalWatchTimeInSecondsValue = await dataService.WatchTimeInSecondsDebitForProductByActivationId(CurrentProduct.Id);
+            long watchTimeInSecondsDebitForProduct = await dataService.WatchTimeInSecondsDebitForProductByActivationId(CurrentProduct.Id);
 
             ContentValidationTrackingModel = new ContentValidationTrackingModel(
                 Convert.ToInt32(CurrentProduct.SerialKeyOpens),
@@ -284,14 +266,14 @@ public partial class PlayAudioPageModel : ObservableObject
                 Analytics21.ConsumedOpens,
                 AnalyticsDetails21.OpensDetails,
 
-                (float)Convert.ToInt32(CurrentProduct.SerialKeyWatchTime),
+                Convert.ToInt32(CurrentProduct.SerialKeyWatchTime),
                 Analytics21.AdditionalWatchTime,
                 CurrentContent.DurationInSeconds,
                 Analytics21.ConsumedWatchTime,
                 AnalyticsDetails21.WatchTimeInSecondsDetails,
 
                 CurrentContent.ProductTotalAllowedDuration,
-                totalWatchTimeInSecondsValue,
+                watchTimeInSecondsDebitForProduct,
                 Convert.ToInt32(CurrentProduct.SerialKeyEWatchTimeType));
 
             // With no opens left, the page returns before the local server starts. Source stays
@@ -308,9 +290,9 @@ public partial class PlayAudioPageModel : ObservableObject
 
             #region Local Web Server
 
-            var pageNumber = GetRandomUnusedPort();
+            var port = GetRandomUnusedPort();
 
-            var localServerIp = $"http://localhost:{pageNumber}";
+            var serverUrl = $"http://localhost:{port}";
 
             // StartNew with an async lambda yields a nested task, so this await finishes once the
             // lambda reaches its first await, while RunAsync keeps serving in the background. The
@@ -318,7 +300,7 @@ public partial class PlayAudioPageModel : ObservableObject
             await Task.Factory.StartNew(async () =>
             {
                 // The field keeps a reference to the server so OnPageDisappearing can dispose it.
-                using var server = embedIoWebServer = new WebServer(HttpListenerMode.EmbedIO, localServerIp);
+                using var server = embedIoWebServer = new WebServer(HttpListenerMode.EmbedIO, serverUrl);
 
                 embedIoWebServer.WithModule(new LocalVideoVaultModule(containerService,
                     "/", value.FilePath));
@@ -328,7 +310,7 @@ public partial class PlayAudioPageModel : ObservableObject
                 await Task.Delay(1);
             });
 
-            Source = $"{localServerIp}/{nameof(LocalVideoVaultModule).Replace("Module", "")}/";
+            Source = $"{serverUrl}/{nameof(LocalVideoVaultModule).Replace("Module", "")}/";
 
             #endregion Local Web Server
 

@@ -45,13 +45,13 @@ public partial class PlayVideoPageModel : ObservableObject
     
     [AutoInject] private IBitDeviceCoordinator bitDeviceCoordinator = default!;
     
-    [AutoInject] private ObroZa.Shared.Services.Contracts.IStorageService StorageService = default!;
+    [AutoInject] private ObroZa.Shared.Services.Contracts.IStorageService storageService = default!;
     
     [AutoInject] private IContainerService containerService = default!;
     
     [AutoInject] private IDataService dataService = default!;
     
-    [AutoInject] private IFilePlayerService videoStreamingService = default!;
+    [AutoInject] private IFilePlayerService filePlayerService = default!;
     
     [ObservableProperty]
     public string? videoSource;
@@ -127,7 +127,7 @@ public partial class PlayVideoPageModel : ObservableObject
 
             Analytics21 = await dataService.GetAnalytics21ById(Convert.ToInt32(CurrentContent.Id),
                 Convert.ToInt32(CurrentProduct.ProductId),
-                Convert.ToInt32(await StorageService.GetItem(UserIdStorageKey)), CurrentProduct.Id);
+                Convert.ToInt32(await storageService.GetItem(UserIdStorageKey)), CurrentProduct.Id);
             // With no stored record, a fresh one is used, so its opens and watch-time counts start
             // from their defaults.
             if (Analytics21 == null)
@@ -137,7 +137,7 @@ public partial class PlayVideoPageModel : ObservableObject
 
             AnalyticsDetails21 = await dataService.GetAnalyticsDetailsById(Convert.ToInt32(CurrentContent.Id),
                 Convert.ToInt32(CurrentProduct.ProductId),
-                Convert.ToInt32(await StorageService.GetItem(UserIdStorageKey)), CurrentProduct.Id);
+                Convert.ToInt32(await storageService.GetItem(UserIdStorageKey)), CurrentProduct.Id);
             // A new details record starts at zero opens and zero watch time, with an empty SyncId.
             if (AnalyticsDetails21 == null)
             {
@@ -148,7 +148,7 @@ public partial class PlayVideoPageModel : ObservableObject
                     ProductId = CurrentContent.ProductId,
                     ContentId = Convert.ToInt32(CurrentContent.Id),
                     TenantId = Convert.ToInt32(CurrentProduct.TenantId),
-                    UserId = Convert.ToInt32(await StorageService.GetItem(UserIdStorageKey)),
+                    UserId = Convert.ToInt32(await storageService.GetItem(UserIdStorageKey)),
                     OpensDetails = 0,
                     WatchTimeInSecondsDetails = 0,
                     StartDateTimeDetails = DateTime.Now
@@ -171,7 +171,7 @@ public partial class PlayVideoPageModel : ObservableObject
                 SyncId = Guid.Empty,
                 SyncDate = DateTimeOffset.MinValue,
                 TenantId = Convert.ToInt32(CurrentProduct.TenantId),
-                UserId = Convert.ToInt32(await StorageService.GetItem(UserIdStorageKey)),
+                UserId = Convert.ToInt32(await storageService.GetItem(UserIdStorageKey)),
                 DeviceName = DeviceInfo.Name,
                 DeviceIdeom = deviceIdiom,
                 DeviceType = deviceType,

@@ -24,7 +24,7 @@ public partial class PlayVodPageModel : ObservableObject
     [AutoInject] public readonly IDataService _localDataService;
     [AutoInject] private readonly IAuthTokenProvider tokenProvider = default!;
     [AutoInject] private readonly IProductService productService = default!;
-    [AutoInject] public readonly IStorageService _settingsService;
+    [AutoInject] public readonly IStorageService _storageService;
     [AutoInject] private readonly IBitDeviceCoordinator deviceService = default!;
     [AutoInject] private readonly IContentService contentService = default!;
     [AutoInject] private IContentController contentController = default!;
@@ -88,24 +88,20 @@ public partial class PlayVodPageModel : ObservableObject
         var contentId = Convert.ToInt32(CurrentContent.Id.Value);
 
         var productId = Convert.ToInt32(CurrentProduct.ProductId);
-        var contentKeyId = Convert.ToInt32(await _settingsService.GetItem(StringTable.Lookup(29319)));
+        var userId = Convert.ToInt32(await _storageService.GetItem(StringTable.Lookup(29319)));
 
         // Looks up the existing totals for this content, product, key and activation; a missing
         // record is replaced by a blank one so the balance check below still has values to read.
-        Analytics21 = await _localDataService.GetAnalytics21ById(contentId, productId, contentKeyId, CurrentProduct.Id);
+        Analytics21 = await _localDataService.GetAnalytics21ById(contentId, productId, userId, CurrentProduct.Id);
 
         if (Analytics21 is null)
         {
             Analytics21 = new Analytics21();
         }
 
-        contentId = Convert.ToInt32(CurrentContent.Id.Value);
-        productId = Convert.ToInt32(CurrentProduct.ProductId);
-        contentKeyId = Convert.ToInt32(await _settingsService.GetItem(StringTable.Lookup(29319)));
-
         // The per-content detail record is looked up with the same four keys; when none exists a
         // fresh one starts at zero opens and zero seconds.
-        AnalyticsDetails21 = await _localDataService.GetAnalyticsDetailsById(contentId, productId, contentKeyId, CurrentProduct.Id);
+        AnalyticsDetails21 = await _localDataService.GetAnalyticsDetailsById(contentId, productId, userId, CurrentProduct.Id);
 
         if (AnalyticsDetails21 is null)
         {
@@ -116,7 +112,7 @@ public partial class PlayVodPageModel : ObservableObject
             analyticsDetails.ProductId = CurrentContent.ProductId;
             analyticsDetails.ContentId = Convert.ToInt32(CurrentContent.Id.Value);
             analyticsDetails.TenantId = Convert.ToInt32(CurrentProduct.TenantId);
-            analyticsDetails.UserId = Convert.ToInt32(await _settingsService.GetItem(StringTable.Lookup(29319)));
+            analyticsDetails.UserId = Convert.ToInt32(await _storageService.GetItem(StringTable.Lookup(29319)));
             analyticsDetails.OpensDetails = 0L;
             analyticsDetails.WatchTimeInSecondsDetails = 0L;
             analyticsDetails.StartDateTimeDetails = DateTimeOffset.Now;
@@ -125,9 +121,9 @@ public partial class PlayVodPageModel : ObservableObject
 
         var deviceType = await deviceService.GetDeviceType();
 
-        var analyticsDisplayDeviceType = await deviceService.IsRunningOnLaptop();
+        var isRunningOnLaptop = await deviceService.IsRunningOnLaptop();
 
-        var DeviceIdiom = analyticsDisplayDeviceType ? StringTable.Lookup(29039) : StringTable.Lookup(29335);
+        var deviceIdiom = isRunningOnLaptop ? StringTable.Lookup(29039) : StringTable.Lookup(29335);
 
         // A new log entry is created on every call, one per viewing session, and is only saved
         // later by Disappearing.
@@ -142,9 +138,9 @@ public partial class PlayVodPageModel : ObservableObject
         // MinValue stands for "never synced" together with Sync set to false.
         analyticsLog.SyncDate = DateTimeOffset.MinValue;
         analyticsLog.TenantId = Convert.ToInt32(CurrentProduct.TenantId);
-        analyticsLog.UserId = Convert.ToInt32(await _settingsService.GetItem(StringTable.Lookup(29319)));
+        analyticsLog.UserId = Convert.ToInt32(await _storageService.GetItem(StringTable.Lookup(29319)));
         analyticsLog.DeviceName = Environment.MachineName;
-        analyticsLog.DeviceIdeom = DeviceIdiom;
+        analyticsLog.DeviceIdeom = deviceIdiom;
         analyticsLog.DeviceType = deviceType;
         analyticsLog.PublicIpAddress = ObroZa.Client.Maui.Utils.UriHelper.GetIpAddress();
         AnalyticsLog21 = analyticsLog;
@@ -195,7 +191,7 @@ public partial class PlayVodPageModel : ObservableObject
 
         // The link is requested only after both balance checks pass, so no stream is fetched for a
         // viewer who cannot play it.
-        var contentType = new Shared.Dtos.Content.Vod
+        var vod = new Vod
         {
             ActivationId = CurrentProduct.Id,
             ContentId = CurrentContent.Id,
@@ -204,7 +200,7 @@ public partial class PlayVodPageModel : ObservableObject
 
         var accessToken = await tokenProvider.GetAccessTokenAsync();
 
-        var showVideoLink = await contentController.Retrieve2(contentType);
+        var showVideoLink = await contentController.Retrieve2(vod);
 
         Source = showVideoLink;
 
@@ -247,8 +243,7 @@ public partial class PlayVodPageModel : ObservableObject
         // Clearing the source first stops playback before the page is removed.
         Source = string.Empty;
         _containerService.Close(false);
-        var mainPage = Application.Current.MainPage;
-        await mainPage.Navigation.PopAsync();
+        await Application.Current.MainPage.Navigation.PopAsync();
     }
 
     /// <summary>

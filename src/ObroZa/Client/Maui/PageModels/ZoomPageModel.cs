@@ -19,7 +19,6 @@ namespace ObroZa.Client.Maui.PageModels;
 public partial class ZoomPageModel : ObservableObject
 {
    
-    [AutoInject] private IBitDeviceCoordinator deviceCoordinator = default!;
     [AutoInject] private IStorageService storageService = default!;
     [AutoInject] private IBitDeviceCoordinator deviceService = default!;
 
@@ -40,8 +39,6 @@ public partial class ZoomPageModel : ObservableObject
         {
             await Shell.Current.DisplayAlert("Error while loading",e.Result.ToString(),"OK");
         }
-
-        return ;
     }
 
     [RelayCommand]
@@ -93,19 +90,13 @@ public partial class ZoomPageModel : ObservableObject
           
             // ProductRetrive is read without a null check; if it is null the dereference throws
             // and the catch shows the exception message.
-            var meetingNumber = cryptoService.AESDecryption(SelectedProductRetrieve.EncZoomMeetingID, GetZoomKey(), false);
-            
-            MeetingRequest.MeetingNumber = meetingNumber;
+            MeetingRequest.MeetingNumber = cryptoService.AESDecryption(SelectedProductRetrieve.EncZoomMeetingID, GetZoomKey(), false);
 
-            var meetingPassword = cryptoService.AESDecryption(SelectedProductRetrieve.EncZoomMeetingPassword, GetZoomKey(), false);
+            MeetingRequest.MeetingPassword = cryptoService.AESDecryption(SelectedProductRetrieve.EncZoomMeetingPassword, GetZoomKey(), false);
 
-            MeetingRequest.MeetingPassword = meetingPassword;
-            
-            var meetingName = await storageService.GetItem("UserName");
-            MeetingRequest.MeetingName = meetingName;
+            MeetingRequest.MeetingName = await storageService.GetItem("UserName");
 
-            var meetingEmail = await storageService.GetItem("MeetingEmail");
-            MeetingRequest.MeetingEmail = meetingEmail;
+            MeetingRequest.MeetingEmail = await storageService.GetItem("MeetingEmail");
 
             deviceService.SetSecure("");
         }
