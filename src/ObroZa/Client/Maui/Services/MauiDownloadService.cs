@@ -19,8 +19,8 @@ namespace ObroZa.Client.Maui.Services
     public partial class MauiDownloadService : IDownloadService
     {
         [AutoInject] IBitDeviceCoordinator deviceCoordinatorService = default!;
-        [AutoInject] IDataService Service = default!;
-        [AutoInject] IStorageService StorageService = default!;
+        [AutoInject] IDataService dataService = default!;
+        [AutoInject] IStorageService storageService = default!;
 
         long _totalWatchTimeinSeconds;
         long _productTotalAllowedDuration;
@@ -83,7 +83,7 @@ namespace ObroZa.Client.Maui.Services
 
                 //populate handler
                 _handler = new DownloadHandler(contentDto.Id, SelectedProduct.Id);
-                _handler.GetDownloadService.DownloadStarted += Foo_DownloadStarted;
+                _handler.GetDownloadService.DownloadStarted += OnDownloadStarted;
                 // The handler is registered before the download starts, so pause, stop and the
                 // busy check can find it by content id.
                 Holder.DownloadList.Add(_handler);
@@ -118,7 +118,7 @@ namespace ObroZa.Client.Maui.Services
             };
         }
 
-        private void Foo_DownloadStarted(object? sender, DownloadStartedEventArgs e)
+        private void OnDownloadStarted(object? sender, DownloadStartedEventArgs e)
         {
 
         }
@@ -177,7 +177,7 @@ namespace ObroZa.Client.Maui.Services
         /// <summary>
         /// Show alert if app is already activated on a different device
         /// </summary>
-        private async void ShowOthreDeviceActivationAlert()
+        private async void ShowOtherDeviceActivationAlert()
         {
             var alertTitle = Resources.Strings.AppStringResources.CommonError;
             var alertMessage = string.Format(Resources.Strings.AppStringResources.RioAlert_OthreDeviceActivation, SelectedProduct.SerialKeySysInfo);
@@ -187,34 +187,34 @@ namespace ObroZa.Client.Maui.Services
         /// <summary>
         /// Show an alert if the content has no download url
         /// </summary>
-        private async void ShowNoticeOne()
+        private async void ShowNoDownloadUrlAlert()
         {
             var alertTitle = Resources.Strings.AppStringResources.AuthenticationHttpContent_AnalyticDetails;
             var alertMessage = Resources.Strings.AppStringResources.StoreFile;
             await Application.Current.MainPage.DisplayAlert(alertTitle, alertMessage, Resources.Strings.AppStringResources.UIAlert_OkButton);
         }
 
-        private async void ShowNoticeTwo()
+        private async void ShowJpgMismatchAlert()
         {
             await Application.Current.MainPage.DisplayAlert(StringTable.Lookup(24809), StringTable.Lookup(24769), StringTable.Lookup(28515));
         }
 
-        private async void ShowNoticeThree()
+        private async void ShowPngMismatchAlert()
         {
             await Application.Current.MainPage.DisplayAlert(StringTable.Lookup(28474), StringTable.Lookup(28424), StringTable.Lookup(28647));
         }
 
-        private async void ShowNoticeFour()
+        private async void ShowLastPlayedInFutureAlert()
         {
             await Application.Current.MainPage.DisplayAlert(StringTable.Lookup(28595), StringTable.Lookup(28545), StringTable.Lookup(28228));
         }
 
-        private async void ShowNoticeFive()
+        private async void ShowWatchTimeUsedUpAlert()
         {
             await Application.Current.MainPage.DisplayAlert(StringTable.Lookup(24807), StringTable.Lookup(24764), StringTable.Lookup(27822));
         }
 
-        private async void ShowNoticeSix()
+        private async void ShowProductWatchTimeUsedUpAlert()
         {
             await Application.Current.MainPage.DisplayAlert(StringTable.Lookup(27811), StringTable.Lookup(26813), StringTable.Lookup(30553));
         }
@@ -222,7 +222,7 @@ namespace ObroZa.Client.Maui.Services
         /// <summary>
         /// Show alert if a virtual environment is detected
         /// </summary>
-        private async void ShowNoticeSeven()
+        private async void ShowVirtualEnvironmentAlert()
         {
             var alertTitle = Resources.Strings.AppStringResources.CommonError;
             var alertMessage = Resources.Strings.AppStringResources.RioAlert_VMActivation;
@@ -232,7 +232,7 @@ namespace ObroZa.Client.Maui.Services
         /// <summary>
         /// Show alert if the product is expired
         /// </summary>
-        private async void ShowNoticeEight()
+        private async void ShowProductExpiredAlert()
         {
             await Application.Current.MainPage.DisplayAlert(StringTable.Lookup(28345), StringTable.Lookup(28297), StringTable.Lookup(28311));
         }
@@ -240,7 +240,7 @@ namespace ObroZa.Client.Maui.Services
         /// <summary>
         /// Show alert if the device key of the activation differs from this device
         /// </summary>
-        private async void ShowNoticeNine()
+        private async void ShowDeviceKeyMismatchAlert()
         {
             await Application.Current.MainPage.DisplayAlert(StringTable.Lookup(28166), StringTable.Lookup(28407), StringTable.Lookup(28324));
         }
@@ -248,7 +248,7 @@ namespace ObroZa.Client.Maui.Services
         /// <summary>
         /// Show alert if multi-screen was detected without permission
         /// </summary>
-        private async void ShowNoticeTen()
+        private async void ShowMultiScreenAlert()
         {
             var alertTitle = Resources.Strings.AppStringResources.CommonError;
             var alertMessage = Resources.Strings.AppStringResources.RioAlert_MultiScreenActivation;
@@ -258,35 +258,35 @@ namespace ObroZa.Client.Maui.Services
         /// <summary>
         /// Show an alert if serial key is not active
         /// </summary>
-        private async void ShowNoticeEleven()
+        private async void ShowKeyNotActiveAlert()
         {
             var alertTitle = Resources.Strings.AppStringResources.UIAlert_Alert;
             var alertMessage = Resources.Strings.AppStringResources.UIAlert_KeyNotActive;
             await Application.Current.MainPage.DisplayAlert(alertTitle, alertMessage, Resources.Strings.AppStringResources.UIAlert_OkButton);
         }
 
-        private async void ShowNoticeTwelve()
+        private async void ShowAndroidNotAllowedAlert()
         {
             var alertTitle = Resources.Strings.AppStringResources.CommonError;
             var alertMessage = Resources.Strings.AppStringResources.RioAlert_NotAllowed;
             await Application.Current.MainPage.DisplayAlert(alertTitle, alertMessage, Resources.Strings.AppStringResources.UIAlert_OkButton);
         }
 
-        private async void ShowNoticeThirteen()
+        private async void ShowWindowsNotAllowedAlert()
         {
             var alertTitle = Resources.Strings.AppStringResources.CommonError;
             var alertMessage = Resources.Strings.AppStringResources.RioAlert_NotAllowed;
             await Application.Current.MainPage.DisplayAlert(alertTitle, alertMessage, Resources.Strings.AppStringResources.UIAlert_OkButton);
         }
 
-        private async void ShowNoticeFourteen()
+        private async void ShowIosNotAllowedAlert()
         {
             var alertTitle = Resources.Strings.AppStringResources.CommonError;
             var alertMessage = Resources.Strings.AppStringResources.RioAlert_NotAllowed;
             await Application.Current.MainPage.DisplayAlert(alertTitle, alertMessage, Resources.Strings.AppStringResources.UIAlert_OkButton);
         }
 
-        private async void ShowNoticeFifteen()
+        private async void ShowMacNotAllowedAlert()
         {
             var alertTitle = Resources.Strings.AppStringResources.CommonError;
             var alertMessage = Resources.Strings.AppStringResources.RioAlert_NotAllowed;
@@ -300,7 +300,7 @@ namespace ObroZa.Client.Maui.Services
         {
             if (SelectedContent.DownloadUrl == null)
             {
-                await MainThread.InvokeOnMainThreadAsync(ShowNoticeOne);
+                await MainThread.InvokeOnMainThreadAsync(ShowNoDownloadUrlAlert);
                 return;
             }
 
@@ -315,13 +315,13 @@ namespace ObroZa.Client.Maui.Services
                     // Extension is lowercased here, so a null Extension throws.
                     var contentExt = SelectedContent.Extension.ToLower();
                     if (contentExt != ".jpg" && contentExt != ".png")
-                        await MainThread.InvokeOnMainThreadAsync(ShowNoticeTwo);
+                        await MainThread.InvokeOnMainThreadAsync(ShowJpgMismatchAlert);
                 }
                 else if (ext == ".png")
                 {
                     var contentExt = SelectedContent.Extension.ToLower();
                     if (contentExt != ".pdf" && contentExt != ".epub")
-                        await MainThread.InvokeOnMainThreadAsync(ShowNoticeThree);
+                        await MainThread.InvokeOnMainThreadAsync(ShowPngMismatchAlert);
                 }
             }
         }
@@ -457,17 +457,17 @@ namespace ObroZa.Client.Maui.Services
             // main thread and returns false, so later alerts never appear.
             if (await deviceCoordinatorService.IsRunningOnVirtualEnvironment())
             {
-                await MainThread.InvokeOnMainThreadAsync(ShowNoticeSeven);
+                await MainThread.InvokeOnMainThreadAsync(ShowVirtualEnvironmentAlert);
                 return false;
             }
             else if (SelectedProduct.IsExpired)
             {
-                await MainThread.InvokeOnMainThreadAsync(ShowNoticeEight);
+                await MainThread.InvokeOnMainThreadAsync(ShowProductExpiredAlert);
                 return false;
             }
             else if (SelectedProduct.DeviceKey != AppConstants.DeviceKey) //other device activation
             {
-                await MainThread.InvokeOnMainThreadAsync(ShowNoticeNine);
+                await MainThread.InvokeOnMainThreadAsync(ShowDeviceKeyMismatchAlert);
                 return false;
             }
             else if (!SelectedProduct.SerialKeyAllowSecondScreen.Value)
@@ -475,7 +475,7 @@ namespace ObroZa.Client.Maui.Services
                 int screens = await deviceCoordinatorService.GetActiveScreens();
                 if (screens > 1)
                 {
-                    await MainThread.InvokeOnMainThreadAsync(ShowNoticeTen);
+                    await MainThread.InvokeOnMainThreadAsync(ShowMultiScreenAlert);
                     return false;
                 }
             }
@@ -484,7 +484,7 @@ namespace ObroZa.Client.Maui.Services
             int? targetUserId = SelectedProduct.UserId;
 
             // The stored user id goes through Convert.ToInt32, so a null value becomes 0.
-            int userIdFromPref = Convert.ToInt32(await StorageService.GetItem(AppConstants.STORAGE_KEY_USER));
+            int userIdFromPref = Convert.ToInt32(await storageService.GetItem(AppConstants.STORAGE_KEY_USER));
             if (targetUserId != userIdFromPref)
             {
                 await MainThread.InvokeOnMainThreadAsync(ShowProductDetailsAlert);
@@ -503,19 +503,19 @@ namespace ObroZa.Client.Maui.Services
             // The stored time is parsed with DateTimeOffset.Parse, so a missing or malformed value
             // throws. The exception passes up to the catch in DownloadFile, which shows its message,
             // and the file is not opened.
-            if (availableForDate < DateTimeOffset.Parse(await StorageService.GetItem(AppConstants.STORAGE_KEY_NTP_TIME)))
+            if (availableForDate < DateTimeOffset.Parse(await storageService.GetItem(AppConstants.STORAGE_KEY_NTP_TIME)))
             {
                 await MainThread.InvokeOnMainThreadAsync(ShowExpiryAlert);
                 return false;
             }
             else if (SelectedProduct.DeviceKey is null)
             {
-                await MainThread.InvokeOnMainThreadAsync(ShowNoticeEleven);
+                await MainThread.InvokeOnMainThreadAsync(ShowKeyNotActiveAlert);
                 return false;
             }
             else if (SelectedProduct.DeviceKey != AppConstants.DeviceKey)
             {
-                await MainThread.InvokeOnMainThreadAsync(ShowOthreDeviceActivationAlert);
+                await MainThread.InvokeOnMainThreadAsync(ShowOtherDeviceActivationAlert);
                 return false;
             }
 
@@ -528,7 +528,7 @@ namespace ObroZa.Client.Maui.Services
             {
                 if (DeviceInfo.Current.Platform == DevicePlatform.Android && !availableFor.Contains("Phone"))
                 {
-                    await MainThread.InvokeOnMainThreadAsync(ShowNoticeTwelve);
+                    await MainThread.InvokeOnMainThreadAsync(ShowAndroidNotAllowedAlert);
                     return false;
                 }
                 if (DeviceInfo.Current.Platform == DevicePlatform.WinUI)
@@ -538,18 +538,18 @@ namespace ObroZa.Client.Maui.Services
                     // is missing and the device is not a laptop.
                     if ((!availableFor.Contains("Laptop") && !isLaptop) || !availableFor.Contains("Desktop"))
                     {
-                        await MainThread.InvokeOnMainThreadAsync(ShowNoticeThirteen);
+                        await MainThread.InvokeOnMainThreadAsync(ShowWindowsNotAllowedAlert);
                         return false;
                     }
                 }
                 if (DeviceInfo.Current.Platform == DevicePlatform.iOS && !availableFor.Contains("Tablet"))
                 {
-                    await MainThread.InvokeOnMainThreadAsync(ShowNoticeFourteen);
+                    await MainThread.InvokeOnMainThreadAsync(ShowIosNotAllowedAlert);
                     return false;
                 }
                 if ((DeviceInfo.Current.Platform == DevicePlatform.MacCatalyst || DeviceInfo.Current.Platform == DevicePlatform.macOS) && !availableFor.Contains("Laptop"))
                 {
-                    await MainThread.InvokeOnMainThreadAsync(ShowNoticeFifteen);
+                    await MainThread.InvokeOnMainThreadAsync(ShowMacNotAllowedAlert);
                     return false;
                 }
             }
@@ -564,8 +564,8 @@ namespace ObroZa.Client.Maui.Services
         {
             ContentValidationTrackingModel trackingModel;
 
-            var analytics = await Service.GetAnalytics21ById(Convert.ToInt32(SelectedContent.Id), SelectedContent.ProductId, Convert.ToInt32(await StorageService.GetItem(AppConstants.STORAGE_KEY_USER)), SelectedProduct.Id);
-            var details = await Service.GetAnalyticsDetailsById(Convert.ToInt32(SelectedContent.Id), SelectedContent.ProductId, Convert.ToInt32(await StorageService.GetItem(AppConstants.STORAGE_KEY_USER)), SelectedProduct.Id);
+            var analytics = await dataService.GetAnalytics21ById(Convert.ToInt32(SelectedContent.Id), SelectedContent.ProductId, Convert.ToInt32(await storageService.GetItem(AppConstants.STORAGE_KEY_USER)), SelectedProduct.Id);
+            var details = await dataService.GetAnalyticsDetailsById(Convert.ToInt32(SelectedContent.Id), SelectedContent.ProductId, Convert.ToInt32(await storageService.GetItem(AppConstants.STORAGE_KEY_USER)), SelectedProduct.Id);
 
             // A missing details record is replaced with zero counts, so the tracking model below
             // always receives numbers.
@@ -577,7 +577,7 @@ namespace ObroZa.Client.Maui.Services
                     ProductId = SelectedContent.ProductId,
                     TenantId = Convert.ToInt32(SelectedProduct.TenantId),
                     ActivationId = SelectedProduct.Id,
-                    UserId = Convert.ToInt32(await StorageService.GetItem(AppConstants.STORAGE_KEY_USER)),
+                    UserId = Convert.ToInt32(await storageService.GetItem(AppConstants.STORAGE_KEY_USER)),
                     OpensDetails = 0,
                     WatchTimeInSecondsDetails = 0,
                     StartDateTimeDetails = DateTimeOffset.Now,
@@ -597,14 +597,14 @@ namespace ObroZa.Client.Maui.Services
                     TenantId = SelectedProduct.TenantId.Value,
                     ActivationId = SelectedProduct.Id,
                     LastPlayedAt = DateTimeOffset.Now,
-                    UserId = Convert.ToInt32(await StorageService.GetItem(AppConstants.STORAGE_KEY_USER)),
+                    UserId = Convert.ToInt32(await storageService.GetItem(AppConstants.STORAGE_KEY_USER)),
                     ConsumedOpens = 0,
                     ConsumedWatchTime = 0,
                     AdditionalOpens = 0,
                     AdditionalWatchTime = 0
                 };
                 TotalWatchTimeinSeconds = SelectedContent.TotalWatchTimeInSeconds;
-                var debit = await Service.WatchTimeInSecondsDebitForProductByActivationId(SelectedProduct.Id);
+                var debit = await dataService.WatchTimeInSecondsDebitForProductByActivationId(SelectedProduct.Id);
                 // This branch passes SerialKeyOpens and SerialKeyWatchTime through Value, which
                 // throws when they are null. The branch below uses Convert.ToInt32 instead, which
                 // gives 0.
@@ -615,7 +615,7 @@ namespace ObroZa.Client.Maui.Services
             analytics.ActivationId = SelectedProduct.Id;
             // The allowed duration is multiplied by 3600. For example, 5 becomes 18000.
             ProductTotalAllowedDuration = Convert.ToInt32(SelectedProduct.SerialKeyTotalAllowedDuration) * 3600;
-            var watchTimeDebit = await Service.WatchTimeInSecondsDebitForProductByActivationId(SelectedProduct.Id);
+            var watchTimeDebit = await dataService.WatchTimeInSecondsDebitForProductByActivationId(SelectedProduct.Id);
             trackingModel = new ContentValidationTrackingModel(Convert.ToInt32(SelectedProduct.SerialKeyOpens), analytics.AdditionalOpens, analytics.ConsumedOpens, details.OpensDetails, Convert.ToInt32(SelectedProduct.SerialKeyWatchTime), analytics.AdditionalWatchTime, SelectedContent.DurationInSeconds, analytics.ConsumedWatchTime, details.WatchTimeInSecondsDetails, Convert.ToInt32(SelectedProduct.SerialKeyTotalAllowedDuration), watchTimeDebit, Convert.ToInt32(SelectedProduct.SerialKeyEWatchTimeType));
 
             // Additional watch time is added only when it is positive. Otherwise the base watch
@@ -630,7 +630,7 @@ namespace ObroZa.Client.Maui.Services
             // A last-played time later than the local clock refuses use.
             if (analytics.LastPlayedAt > DateTimeOffset.Now)
             {
-                await MainThread.InvokeOnMainThreadAsync(ShowNoticeFour);
+                await MainThread.InvokeOnMainThreadAsync(ShowLastPlayedInFutureAlert);
                 return false;
             }
 
@@ -659,7 +659,7 @@ namespace ObroZa.Client.Maui.Services
             // never refused here.
             if (analytics.ConsumedWatchTime > TotalWatchTimeinSeconds && TotalWatchTimeinSeconds != 0)
             {
-                await MainThread.InvokeOnMainThreadAsync(ShowNoticeFive);
+                await MainThread.InvokeOnMainThreadAsync(ShowWatchTimeUsedUpAlert);
                 return false;
             }
 
@@ -667,7 +667,7 @@ namespace ObroZa.Client.Maui.Services
             // time is not compared with the seconds credit.
             if (trackingModel.WatchTimeInHoursCreditForProduct > 0 && analytics.ConsumedWatchTime > trackingModel.WatchTimeInSecondsCreditForProduct)
             {
-                await MainThread.InvokeOnMainThreadAsync(ShowNoticeSix);
+                await MainThread.InvokeOnMainThreadAsync(ShowProductWatchTimeUsedUpAlert);
                 return false;
             }
 
