@@ -168,7 +168,7 @@ namespace ObroZa.Client.Maui.Services
         {
             get
             {
-                return (DateTimeOffset)cbvault.GetFileTagAsDateTime("ContentXML", "0.EncryptionDate");
+                return cbvault.GetFileTagAsDateTime("ContentXML", "0.EncryptionDate");
             }
         }
 
@@ -325,20 +325,18 @@ namespace ObroZa.Client.Maui.Services
                 };
                 cbvault.OpenVault(OpenModeOpenExisting, 0);
                 string password = string.Empty;
-                string contentsize = string.Empty;
 
                 using (var s = cbvault.OpenRootData())
                 {
                     var bytes = new byte[s.Length];
                     s.Read(bytes, 0, (int)s.Length);
-                    var output = Encoding.UTF8.GetString(bytes);
+                    var rootData = Encoding.UTF8.GetString(bytes);
                     var bcCrypt = new BCCrypt();
-                    password = bcCrypt.AESDecryption(output, "1234567890101112", false);
+                    password = bcCrypt.AESDecryption(rootData, "1234567890101112", false);
                 }
                 if (cbvault.CheckVaultPassword(password))
                 {
                     cbvault.VaultPassword = password;
-                    var usernum = cbvault.Active;
                 }
             }
             catch (Exception)
@@ -416,9 +414,9 @@ namespace ObroZa.Client.Maui.Services
                 {
                     var bytes = new byte[s.Length];
                     s.Read(bytes, 0, (int)s.Length);
-                    var output1 = Encoding.UTF8.GetString(bytes);
+                    var rootData = Encoding.UTF8.GetString(bytes);
                     var bcCrypt = new BCCrypt();
-                    password = bcCrypt.AESDecryption(output1, "1234567890101112", false);
+                    password = bcCrypt.AESDecryption(rootData, "1234567890101112", false);
                     s.Close();
                 }
                 if (cbvault.CheckVaultPassword(password))
@@ -447,13 +445,13 @@ namespace ObroZa.Client.Maui.Services
             return output;
         }
 
-        public s3jsonDto GetJsonInfo(string Filepath)
+        public s3jsonDto GetJsonInfo(string filePath)
         {
             var output = new s3jsonDto();
             using (var cbvault = new Cbvault())
             {
                 cbvault.RuntimeLicense = AppConstants.RuntimeLicense22;
-                cbvault.VaultFile = Filepath;
+                cbvault.VaultFile = filePath;
                 cbvault.PathSeparator = '\\';
                 cbvault.UseAccessTime = false;
                 cbvault.VaultEncryption = EncryptionAes256;
@@ -464,9 +462,9 @@ namespace ObroZa.Client.Maui.Services
                 {
                     var bytes = new byte[s.Length];
                     s.Read(bytes, 0, (int)s.Length);
-                    var output1 = Encoding.UTF8.GetString(bytes);
+                    var rootData = Encoding.UTF8.GetString(bytes);
                     var bcCrypt = new BCCrypt();
-                    password = bcCrypt.AESDecryption(output1, "1234567890101112", false);
+                    password = bcCrypt.AESDecryption(rootData, "1234567890101112", false);
                     s.Close();
                 }
                 if (cbvault.CheckVaultPassword(password))
@@ -475,7 +473,7 @@ namespace ObroZa.Client.Maui.Services
                     if (cbvault.Active)
                     {
                         using Stream mstream = cbvault.OpenFileEx("s3.json", OpenModeOpenExisting, true, false, true, true, 0, password, 0, 0, 0);
-                        output = System.Text.Json.JsonSerializer.Deserialize(mstream, typeof(s3jsonDto)) as s3jsonDto;
+                        output = JsonSerializer.Deserialize<s3jsonDto>(mstream);
                         cbvault.CloseVault();
                     }
                 }
@@ -507,9 +505,9 @@ namespace ObroZa.Client.Maui.Services
                 {
                     var bytes = new byte[s.Length];
                     s.Read(bytes, 0, (int)s.Length);
-                    var output = Encoding.UTF8.GetString(bytes);
+                    var rootData = Encoding.UTF8.GetString(bytes);
                     var bcCrypt = new BCCrypt();
-                    password = bcCrypt.AESDecryption(output, "1234567890101112", false);
+                    password = bcCrypt.AESDecryption(rootData, "1234567890101112", false);
                     s.Close();
                 }
                 if (cbvault.CheckVaultPassword(password))
@@ -521,7 +519,7 @@ namespace ObroZa.Client.Maui.Services
                         key = cbvault.GetFileTagAsString("s4.xml", "0x300001");
                     }
                     using var s = cbvault.OpenFileEx("setting.json", OpenModeOpenExisting, true, false, true, true, 0, password, 0, 0, 0);
-                    product = (RioProductDto)System.Text.Json.JsonSerializer.Deserialize(s, typeof(RioProductDto));
+                    product = JsonSerializer.Deserialize<RioProductDto>(s);
                     s3 = cbvault.OpenFileEx(point, OpenModeOpenExisting, true, false, true, true, 0, password, 0, 0, 0);
                 }
             }
@@ -552,16 +550,16 @@ namespace ObroZa.Client.Maui.Services
 
         public RioProductDto GetProduct()
         {
-            RioProductDto Output = new RioProductDto();
+            RioProductDto product;
             Stream s = OpenFileEx("2410DEKfl0EKMl.json", "fkfkkgkfejksafgkKMAADffffkla129mk101kka");
 
             using (s)
             {
-                Output = (RioProductDto?)System.Text.Json.JsonSerializer.Deserialize(s, typeof(RioProductDto));
+                product = JsonSerializer.Deserialize<RioProductDto>(s);
                 s.Close();
             }
 
-            return Output;
+            return product;
         }
 
         public int GetLibVer()
