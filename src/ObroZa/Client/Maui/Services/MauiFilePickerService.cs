@@ -20,7 +20,7 @@ public class MauiFilePickerService : IFilePickerService
 {
     public async Task<FileDto> GetFileAsync(string title = "Please select a rio file", string filter = "")
     {
-        var File = new FileDto();
+        var file = new FileDto();
 
         try
         {
@@ -59,10 +59,10 @@ public class MauiFilePickerService : IFilePickerService
             // A cancelled pick yields a DTO with no path set, while an exception yields null.
             if (result != null)
             {
-                File.FilePath = result.FullPath;
-                return File;
+                file.FilePath = result.FullPath;
+                return file;
             }
-            return File;
+            return file;
         }
         catch (Exception ex)
         {
@@ -73,7 +73,7 @@ public class MauiFilePickerService : IFilePickerService
 
     public async Task<List<FileDto>> GetFilesAsync()
     {
-        var Files = new List<FileDto>();
+        var files = new List<FileDto>();
 
         try
         {
@@ -98,12 +98,12 @@ public class MauiFilePickerService : IFilePickerService
             {
                 foreach (var result in results)
                 {
-                    Files.Add(new FileDto { FilePath = result.FullPath });
+                    files.Add(new FileDto { FilePath = result.FullPath });
                 }
 
-                return Files;
+                return files;
             }
-            return Files;
+            return files;
         }
         catch (Exception ex)
         {
@@ -114,7 +114,7 @@ public class MauiFilePickerService : IFilePickerService
 
     public async Task<List<FileDto>> GetFilesFromFolderAsync(bool Recursive = true, int MaxFiles = 9999)
     {
-        var Files = new List<FileDto>();
+        var files = new List<FileDto>();
 
         try
         {
@@ -127,25 +127,24 @@ public class MauiFilePickerService : IFilePickerService
 
                 List<System.IO.FileInfo> results = new List<System.IO.FileInfo>();
 
-                // Zero is SearchOption.TopDirectoryOnly, so a non-recursive scan reads only the
-                // chosen folder.
-                System.IO.SearchOption Searchoption = Recursive == false ? 0 : System.IO.SearchOption.AllDirectories;
+                // A non-recursive scan reads only the chosen folder.
+                System.IO.SearchOption searchOption = Recursive == false ? System.IO.SearchOption.TopDirectoryOnly : System.IO.SearchOption.AllDirectories;
 
                 // One GetFiles pass per pattern; matches are appended in pattern order, not sorted
                 // across types.
                 foreach (var extension in allowedExtensions)
                 {
-                    results.AddRange(dirInfo.GetFiles(String.Format("{0}", extension), Searchoption));
+                    results.AddRange(dirInfo.GetFiles(extension, searchOption));
                 }
 
                 foreach (var file in results.Take(MaxFiles))
                 {
-                    Files.Add(new FileDto { FilePath = file.FullName });
+                    files.Add(new FileDto { FilePath = file.FullName });
                 }
 
-                return Files;
+                return files;
             }
-            return Files;
+            return files;
         }
         catch (Exception ex)
         {
@@ -159,11 +158,11 @@ public class MauiFilePickerService : IFilePickerService
 
     public async Task<string> GetFolderAsync()
     {
-        var Result = await CommunityToolkit.Maui.Storage.FolderPicker.Default.PickAsync();
+        var result = await CommunityToolkit.Maui.Storage.FolderPicker.Default.PickAsync();
         // A cancelled or failed folder pick gives an empty string, which the folder scan treats as
         // "nothing chosen".
-        if (Result.IsSuccessful)
-            return Result.Folder.Path;
+        if (result.IsSuccessful)
+            return result.Folder.Path;
 
         return "";
     }
