@@ -29,8 +29,6 @@ public partial class MauiDeviceCoordinator : IBitDeviceCoordinator
 {
 
 
-    int Channel;
-
     [AutoInject] IStorageService storageService = default!;
 
 
@@ -108,10 +106,7 @@ public partial class MauiDeviceCoordinator : IBitDeviceCoordinator
     {
 
 
-        Channel = DisplayService.GetConnectedDisplays();
-    
-
-        return Channel;
+        return DisplayService.GetConnectedDisplays();
     }
 
     private async Task<bool> IsDeviceConsideredCompatible()

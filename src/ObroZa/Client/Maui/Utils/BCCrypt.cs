@@ -10,15 +10,15 @@ namespace ObroZa.Client.Maui.Utils
   /// </summary>
   public class BCCrypt
   {
-    Encoding _encoding = default;
+    Encoding _encoding;
 
-    IBlockCipherPadding _pkcs7Padding = default;
+    IBlockCipherPadding _pkcs7Padding;
 
     #region [Constructor]
 
     public BCCrypt()
     {
-      _encoding = System.Text.Encoding.UTF8;
+      _encoding = Encoding.UTF8;
 
       _pkcs7Padding = new Pkcs7Padding();
     }
@@ -67,19 +67,13 @@ namespace ObroZa.Client.Maui.Utils
     /// <returns></returns>
     public string NewPassword()
     {
-      byte[] buffer = default;
-
-      string result = default;
-
       SecureRandom secureRandom = new SecureRandom();
 
-      buffer = new byte[16];
+      byte[] buffer = new byte[16];
 
       secureRandom.NextBytes(buffer);
 
-      result = Convert.ToBase64String(buffer, 0, buffer.Length);
-
-      return result;
+      return Convert.ToBase64String(buffer, 0, buffer.Length);
     }
   }
 }

@@ -28,7 +28,7 @@ namespace ObroZa.Client.Maui.Utils
     /// <param name="padding"></param>
     public void SetPadding(IBlockCipherPadding padding)
     {
-      if (padding is null == false)
+      if (padding is not null)
       {
         _padding = padding;
       }

@@ -19,25 +19,24 @@ namespace ObroZa.Client.Maui.Utils
             using var cs = new CryptoStream(ms, encryptor.CreateEncryptor(), CryptoStreamMode.Write);
             cs.Write(clearBytes, 0, clearBytes.Length);
             cs.Close();
-            return encryptString = Convert.ToBase64String(ms.ToArray());
+            return Convert.ToBase64String(ms.ToArray());
         }
 
         public static string Decrypt(string cipherText)
         {
-            byte[]? cipherBytes = default;
             var key = "Dookoo";
 
             cipherText = cipherText.Replace(" ", "+");
-            cipherBytes = Convert.FromBase64String(cipherText);
+            var cipherBytes = Convert.FromBase64String(cipherText);
             using Aes encryptor = Aes.Create();
             var pdb = new Rfc2898DeriveBytes(key, new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 });
             encryptor.Key = pdb.GetBytes(32);
             encryptor.IV = pdb.GetBytes(16);
             using var ms = new MemoryStream();
             using var cs = new CryptoStream(ms, encryptor.CreateDecryptor(), CryptoStreamMode.Write);
-            cs.Write(cipherBytes, 0, cipherBytes!.Length);
+            cs.Write(cipherBytes, 0, cipherBytes.Length);
             cs.Close();
-            return cipherText = Encoding.Unicode.GetString(ms.ToArray());
+            return Encoding.Unicode.GetString(ms.ToArray());
         }
     }
 }

@@ -53,20 +53,17 @@ public class ScreenCaptureService
 
     public void CheckScreenMirroring()
     {
-        uint[] displays = null;
-        uint displayCount = 0;
-        uint display = 0;
         // At most 16 displays are queried; any beyond that are not reported.
         int maxDisplays = 16;
 
-        displays = new uint[maxDisplays];
+        uint[] displays = new uint[maxDisplays];
 
-        CGGetActiveDisplayList((uint)maxDisplays, displays, out displayCount);
+        CGGetActiveDisplayList((uint)maxDisplays, displays, out uint displayCount);
 
         // Only the first displayCount entries are filled; the rest of the array stays zero.
         for (int i = 0; i < displayCount; i++)
         {
-            display = displays[i];
+            uint display = displays[i];
 
             // Sleeping or offline displays are skipped and never logged.
             if (CGDisplayIsAsleep(display) != 0 || CGDisplayIsOnline(display) == 0)
