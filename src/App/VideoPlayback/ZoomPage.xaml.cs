@@ -13,11 +13,11 @@ public partial class ZoomPage : ContentPage
         BindingContext = zoomPageModel;
         InitializeComponent();
 
-        blazorWebView.BlazorWebViewInitialized += OnInitializedEventArgs;
-        blazorWebView.BlazorWebViewInitializing += OnInitializingEventArgs;
+        blazorWebView.BlazorWebViewInitialized += OnBlazorWebViewInitialized;
+        blazorWebView.BlazorWebViewInitializing += OnBlazorWebViewInitializing;
     }
 
-    void OnInitializedEventArgs(object? sender, BlazorWebViewInitializedEventArgs e)
+    void OnBlazorWebViewInitialized(object? sender, BlazorWebViewInitializedEventArgs e)
     {
         zoomMeetingView.Parameters = new Dictionary<string, object?>
         {
@@ -25,7 +25,7 @@ public partial class ZoomPage : ContentPage
         };
     }
 
-    void OnInitializingEventArgs(object? sender, BlazorWebViewInitializingEventArgs e)
+    void OnBlazorWebViewInitializing(object? sender, BlazorWebViewInitializingEventArgs e)
     {
 # if MACCATALYST
         e.Configuration.AllowsInlineMediaPlayback = true;
